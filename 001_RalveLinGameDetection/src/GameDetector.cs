@@ -394,7 +394,7 @@ namespace RalveLin.GameDetection
 
             string detail;
             // The temp-file probe writes into Modules; the other mode only inspects access rights.
-            bool writable = mode == WriteProbeMode.CreateAndDeleteTempFile
+            bool? writable = mode == WriteProbeMode.TempFile
                 ? _sys.FileSystem.ProbeWriteWithTempFile(inst.ModulesPath, out detail)
                 : _sys.FileSystem.CheckWriteAccess(inst.ModulesPath, out detail);
 

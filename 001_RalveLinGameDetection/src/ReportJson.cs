@@ -119,13 +119,13 @@ namespace RalveLin.GameDetection
                 ["sourcesRun"] = r.SourcesRun.Select(s => (object)s.ToString()).ToList(),
                 ["installations"] = r.Installations.Select(i => (object)new Dictionary<string, object>
                 {
-                    // Only free-text and path fields go through M; enum names, the version and the
-                    // write-check detail are written unmasked.
+                    // Only free-text and path fields go through M (the write-check detail can name the
+                    // probe file's path); enum names and the version are written unmasked.
                     ["store"] = i.Store.ToString(), ["storeEvidence"] = M(i.StoreEvidence),
                     ["gameVersion"] = i.GameVersion, ["gameVersionSource"] = M(i.GameVersionSource),
                     ["rootPath"] = M(i.RootPath), ["canonicalRootPath"] = M(i.CanonicalRootPath), ["modulesPath"] = M(i.ModulesPath),
                     ["executablePath"] = M(i.ExecutablePath), ["binFolder"] = i.BinFolderName,
-                    ["isWritable"] = i.IsWritable, ["writeCheck"] = i.WriteCheckMode.ToString(), ["writeCheckDetail"] = i.WriteCheckDetail,
+                    ["isWritable"] = i.IsWritable, ["writeCheck"] = i.WriteCheckMode.ToString(), ["writeCheckDetail"] = M(i.WriteCheckDetail),
                     ["isProtectedLocation"] = i.IsProtectedLocation, ["primarySource"] = i.PrimarySource.ToString(),
                     ["foundBy"] = i.Discoveries.Select(d => (object)new Dictionary<string, object>
                     { ["source"] = d.Source.ToString(), ["storeHint"] = d.StoreHint.ToString(), ["path"] = M(d.Path), ["detail"] = M(d.Detail) }).ToList(),
