@@ -8,7 +8,7 @@ namespace RalveLin.Releases.Publishing
         /// <summary>Lower-case hex, 64 characters.</summary>
         public string Sha256 { get; set; }
 
-        /// <summary>"zst" | "bin"</summary>
+        /// <summary>"zst" | "raw"</summary>
         public string Ext { get; set; }
 
         /// <summary>
@@ -21,7 +21,7 @@ namespace RalveLin.Releases.Publishing
         /// </summary>
         public bool Estimated { get; set; }
 
-        /// <summary>"text" | "other"</summary>
+        /// <summary>"file" | "index" | "chunk"</summary>
         public string Kind { get; set; }
     }
 }

@@ -136,15 +136,6 @@ namespace RalveLin.Releases.Publishing
         }
     }
 
-    /// <summary>A reference to one object, enough to download or to gc it.</summary>
-    public sealed class ObjectRef
-    {
-        public string Sha256 { get; set; }
-        public string Ext { get; set; }
-        public long ObjectSize { get; set; }
-        public string Kind { get; set; }
-    }
-
     /// <summary>
     /// Decodes an object's bytes from its transport encoding to its plaintext.
     /// </summary>

@@ -81,7 +81,7 @@ namespace RalveLin.Releases.Publishing
         /// <summary>Dry run: compute what would be published, touch nothing.</summary>
         public static PlanResult Plan(PublishRequest req, bool exact)
         {
-            return Build(req, exact ? ProcessMode.Drive : ProcessMode.Plan, null, out _);
+            return Build(req, exact ? ProcessMode.PlanExact : ProcessMode.PlanFast, null, out _);
         }
 
         public static PublishResult Publish(PublishRequest req)
@@ -273,9 +273,9 @@ namespace RalveLin.Releases.Publishing
                 new JsonArray(ManifestCodec.ToJson(manifest)["modules"].AsArray()).ToCanonicalBytes()).Substring(0, 8);
             manifest.ReleaseId = now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + "-" + modulesFingerprint;
 
-            // A plain dry run skips validation; Drive and Publish modes throw on an invalid
+            // A plain dry run skips validation; PlanExact and Publish modes throw on an invalid
             // manifest before anything is written.
-            if (mode != ProcessMode.Plan)
+            if (mode != ProcessMode.PlanFast)
             {
                 ValidationResult v = ManifestValidator.Validate(manifest);
                 plan.Warnings.AddRange(v.Warnings);

@@ -225,7 +225,7 @@ namespace RalveLin.Releases.Signing
                     | FileSystemRights.ReadAttributes | FileSystemRights.ReadPermissions
                     | FileSystemRights.Synchronize, AccessControlType.Allow));
             }
-            File.SetAccessControl(path, security);
+            new FileInfo(path).SetAccessControl(security);
         }
 
         public static bool IsElevated()
