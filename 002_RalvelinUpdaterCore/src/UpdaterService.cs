@@ -207,7 +207,7 @@ namespace Ralvelin.Updater.Core
             {
                 // Security results are optional: any failure other than cancellation gives an
                 // empty list and never blocks a check.
-                var bytes = await Fetcher.GetBytesAsync(Endpoints.Security(releaseId), ct, required: true, maxBytes: 64L << 20).ConfigureAwait(false);
+                var bytes = await Fetcher.GetBytesAsync(Endpoints.Security(releaseId), ct, allowNotFound: true, maxBytes: 64L << 20).ConfigureAwait(false);
                 if (bytes == null) return new List<SecurityScan>();
                 return SecurityScan.Parse(Json.Json.ParseObject(System.Text.Encoding.UTF8.GetString(bytes)));
             }
@@ -230,7 +230,7 @@ namespace Ralvelin.Updater.Core
                 // A separate fetcher with no log and two attempts keeps optional news failures
                 // short and quiet; it shares the main HTTP client.
                 var fetcher = new HttpFetcher(Fetcher.Client, Fs, null, new RetryPolicy { MaxAttempts = 2 });
-                var bytes = await fetcher.GetBytesAsync(Endpoints.SiteNews, ct, required: true, maxBytes: 512L << 10).ConfigureAwait(false);
+                var bytes = await fetcher.GetBytesAsync(Endpoints.SiteNews, ct, allowNotFound: true, maxBytes: 512L << 10).ConfigureAwait(false);
                 if (bytes == null) { Log.Detail("No site news (" + Endpoints.SiteNews.AbsolutePath + " not found)."); return null; }
                 var hub = SiteNews.ParseHub(bytes);
                 Log.Detail("Site news: " + hub.News.Count + " chronicle(s), " + hub.Musters.Count + " battle night(s).");
@@ -250,7 +250,7 @@ namespace Ralvelin.Updater.Core
                 // A single attempt with a 16 KiB cap, so a missing or slow notice never delays the
                 // check.
                 var fetcher = new HttpFetcher(Fetcher.Client, Fs, null, new RetryPolicy { MaxAttempts = 1 });
-                var bytes = await fetcher.GetBytesAsync(Endpoints.Status, ct, required: true, maxBytes: 16L << 10).ConfigureAwait(false);
+                var bytes = await fetcher.GetBytesAsync(Endpoints.Status, ct, allowNotFound: true, maxBytes: 16L << 10).ConfigureAwait(false);
                 if (bytes == null) return null;
                 var notice = ServerNotice.Parse(bytes, Config.BaseUrl);
                 // A non-null notice is treated as a download pause, and the log line says so.
@@ -261,7 +261,7 @@ namespace Ralvelin.Updater.Core
             catch (Exception ex) { Log.Detail("No server notice: " + ex.Message); return null; }
         }
 
-        public async Task<CheckResult> CheckAsync(IProgress<string> status, CancellationToken ct)
+        public async Task<CheckResult> CheckAsync(IProgress<string> status = null, CancellationToken ct = default)
         {
             var result = new CheckResult();
             if (Game == null) { result.Error = "Bannerlord was not found. Choose its folder in Settings."; return result; }
@@ -307,7 +307,7 @@ namespace Ralvelin.Updater.Core
                 // From here on, failures come from local files rather than the release, so they
                 // must not be reported as a refused release.
                 planning = true;
-                result.Plan = await Planner.PlanAsync(manifest, manifestBytes, Game, installedForCheck, State.InstalledReleaseId, allowRepair: false, status, ct).ConfigureAwait(false);
+                result.Plan = await Planner.PlanAsync(manifest, manifestBytes, Game, installedForCheck, State.InstalledReleaseId, forceHash: false, status, ct).ConfigureAwait(false);
                 result.Plan.SignatureStatus = verification.Message;
                 Engine.Preflight(result.Plan);
 
@@ -351,12 +351,12 @@ namespace Ralvelin.Updater.Core
             catch (System.IO.IOException) { }
         }
 
-        public async Task<string> InstallAsync(InstallPlan plan, IProgress<EngineProgress> progress, CancellationToken ct)
+        public async Task<string> InstallAsync(InstallPlan plan, IProgress<EngineProgress> progress = null, CancellationToken ct = default)
         {
             string backupSession;
             try
             {
-                // Returns the backup session id for the applied plan.
+                // Returns the backup folder path for the applied plan.
                 backupSession = await Engine.ApplyAsync(plan, State, progress, ct).ConfigureAwait(false);
             }
             catch (InstallException ex) when (ex.CanReplan && !ct.IsCancellationRequested && Game != null)
@@ -370,7 +370,7 @@ namespace Ralvelin.Updater.Core
                 {
                     // A single replan; failures of this second ApplyAsync are not caught and reach
                     // the caller.
-                    fresh = await Planner.PlanAsync(plan.Manifest, plan.ManifestBytes, Game, InstalledForPlanning(), State.InstalledReleaseId, allowRepair: false, status: null, ct).ConfigureAwait(false);
+                    fresh = await Planner.PlanAsync(plan.Manifest, plan.ManifestBytes, Game, InstalledForPlanning(), State.InstalledReleaseId, forceHash: false, status: null, ct).ConfigureAwait(false);
                 }
                 catch (Exception checkEx) when (!(checkEx is OperationCanceledException))
                 {
@@ -404,7 +404,7 @@ namespace Ralvelin.Updater.Core
             // fills the disk.
             if (!PreDownloadPolicy.IsDue(State, DateTime.UtcNow)) return false;
             // Always checked with the safety net, whatever Settings says.
-            var problems = Engine.SpaceProblems(latest.Plan, withSafetyNet: true);
+            var problems = Engine.SpaceProblems(latest.Plan, downloadOnly: true);
             if (problems.Count > 0) { Log.Warn("Background pre-download skipped: " + problems[0]); return false; }
             Log.Info("Pre-downloading release " + latest.Manifest.ReleaseId + " in the background (nothing is installed until you click Update).");
             await Engine.DownloadAsync(latest.Plan, State.InstallId, progress, ct).ConfigureAwait(false);
@@ -415,7 +415,7 @@ namespace Ralvelin.Updater.Core
             return true;
         }
 
-        public async Task<VerifyReport> VerifyAsync(IProgress<string> status, CancellationToken ct)
+        public async Task<VerifyReport> VerifyAsync(IProgress<string> status = null, CancellationToken ct = default)
         {
             if (Game == null) throw new InstallException("Bannerlord was not found.", null);
             var installed = InstalledForPlanning();

@@ -47,9 +47,9 @@ namespace Ralvelin.Updater.Core.Game
                 switch (Store)
                 {
                     case GameStore.Steam: return "Steam";
-                    case GameStore.EpicGames: return "Epic Games";
+                    case GameStore.Epic: return "Epic Games";
                     case GameStore.Gog: return "GOG";
-                    case GameStore.XboxPcApp: return "Xbox PC app";
+                    case GameStore.Xbox: return "Xbox PC app";
                     default: return "Unknown store";
                 }
             }

@@ -53,8 +53,8 @@ namespace Ralvelin.Updater.Core.Game
         public List<string> OtherRalveLinEntries { get; } = new List<string>();
         public LauncherSelectionUndo Undo { get; set; }
         /// <summary>
-        /// Only the Updated and AlreadyTicked outcomes count as success.
+        /// Only the Changed and AlreadyTicked outcomes count as success.
         /// </summary>
-        public bool Ok { get { return Outcome == LauncherSelectionOutcome.Updated || Outcome == LauncherSelectionOutcome.AlreadyTicked; } }
+        public bool Ok { get { return Outcome == LauncherSelectionOutcome.Changed || Outcome == LauncherSelectionOutcome.AlreadyTicked; } }
     }
 }

@@ -7,8 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using RalveLin.Releases.Model;
-using Ralvelin.Updater.Core.Cleanup;
-using Ralvelin.Updater.Core.Configuration;
 using Ralvelin.Updater.Core.Game;
 using Ralvelin.Updater.Core.Install;
 using Ralvelin.Updater.Core.IO;
@@ -16,7 +14,6 @@ using Ralvelin.Updater.Core.Net;
 using Ralvelin.Updater.Core.Objects;
 using Ralvelin.Updater.Core.Planning;
 using Ralvelin.Updater.Core.SelfUpdate;
-using Ralvelin.Updater.Core.State;
 
 namespace Ralvelin.Updater.Core.Headless {
     /// <summary>

@@ -63,7 +63,7 @@ namespace Ralvelin.Updater.Core.Install
 
         /// <summary>Blockers (game running, no space, folder not writable) and
         /// warnings (unexpected game version, duplicate modules) for this plan.</summary>
-        public void Preflight(InstallPlan plan, bool forApply)
+        public void Preflight(InstallPlan plan, bool forApply = false)
         {
             var game = plan.Game;
             var verdict = GameVersions.Check(game.GameVersion, plan.Manifest.GameMin(), plan.Manifest.GameMax());
@@ -328,7 +328,7 @@ namespace Ralvelin.Updater.Core.Install
             {
                 _log?.Write(LogLevel.Error, "Download failed: " + PlayerErrors.Technical(ex));
                 var kind = PlayerErrors.Classify(ex);
-                if (kind == ProblemKind.Other && ex is OperationCanceledException) kind = ProblemKind.Network;
+                if (kind == ProblemKind.Cancelled && ex is OperationCanceledException) kind = ProblemKind.Network;
                 throw new InstallException(PlayerErrors.InstallText(kind, ex), ex) { Kind = kind };
             }
 
@@ -395,8 +395,8 @@ namespace Ralvelin.Updater.Core.Install
                     // before the journal is saved, so Rollback does not wait for an old copy that
                     // never existed and can move the new file back out.
                     for (var i = 0; i < j.Ops.Count; i++)
-                        if (j.Ops[i].Kind == FileActionKind.Replace && !_fs.FileExists(j.TargetPath(j.Ops[i].RelPath)))
-                            j.Ops[i] = (FileActionKind.Add, j.Ops[i].RelPath);
+                        if (j.Ops[i].kind == FileActionKind.Replace && !_fs.FileExists(j.TargetPath(j.Ops[i].path)))
+                            j.Ops[i] = (FileActionKind.Add, j.Ops[i].path);
                     // The journal must reach disk before the first move: RecoverInterrupted relies
                     // on it to undo a swap that a crash cut short, and without it the half-swapped
                     // folder would be left as it is.
@@ -524,7 +524,7 @@ namespace Ralvelin.Updater.Core.Install
                             }
                             break;
 
-                        case FileAction.CopyChunks:
+                        case FileAction.Rebuild:
                             foreach (var (c, src) in a.Chunks)
                             {
                                 ct.ThrowIfCancellationRequested();
@@ -562,13 +562,13 @@ namespace Ralvelin.Updater.Core.Install
                                 }
                                 else
                                 {
-                                    _store.DecodeVerified(c.Object, cs, progress, ct, expectedSize: c.Size); // each inner chunk verified
+                                    _store.DecodeVerified(c.Object, cs, progress, ct, decodedSize: c.Size); // each inner chunk verified
                                 }
                             }
                             break;
 
-                        default: // Full
-                            _store.DecodeVerified(entry.Object, cs, progress, ct, expectedSize: entry.Size);
+                        default: // Download
+                            _store.DecodeVerified(entry.Object, cs, progress, ct, decodedSize: entry.Size);
                             break;
                     }
                     // The final block has to be flushed before sha.Hash can be read.
@@ -583,7 +583,7 @@ namespace Ralvelin.Updater.Core.Install
                 {
                     if (a.Source == FileAction.CopyLocal)
                         throw new LocalSourceException(a.LocalSource, "content differs from the release (changed since the check)");
-                    if (a.Source == FileAction.CopyChunks && a.Chunks.Any(x => x.Item2 != null))
+                    if (a.Source == FileAction.Rebuild && a.Chunks.Any(x => x.Item2 != null))
                         throw new LocalSourceException(a.Chunks.First(x => x.Item2 != null).Item2.FullPath, "rebuilt file differs from the release");
                     // Only staging has been written at this point, so no live file has changed.
                     throw new CorruptObjectException($"The prepared file {entry.Path} does not match the release (SHA-256). Nothing was changed.");
@@ -619,7 +619,7 @@ namespace Ralvelin.Updater.Core.Install
                     if (a.Kind == FileActionKind.Remove) continue;
                     if (a.Source == FileAction.CopyLocal)
                         violation = CopySourceProblem(plan, a, ct);
-                    else if (a.Source == FileAction.CopyChunks)
+                    else if (a.Source == FileAction.Rebuild)
                     {
                         // Any local source of reused parts that changed since the check
                         // switches this file to a download.
@@ -699,7 +699,7 @@ namespace Ralvelin.Updater.Core.Install
                 if (plan.SourceStamps.TryGetValue(src, out var stamp) && stamp.Length == len &&
                     stamp.LastWriteUtc == _fs.GetLastWriteTimeUtc(src))
                     return null;
-                return _hashes.Hash(src, useCache: false, ct) == a.Entry.Sha256 ? null
+                return _hashes.Hash(src, force: true, ct) == a.Entry.Sha256 ? null
                     : "its local copy " + src + " has different content now";
             }
             catch (Exception ex) when (IsLocalReadProblem(ex))
@@ -777,7 +777,7 @@ namespace Ralvelin.Updater.Core.Install
 
             if (!entry.Chunked)
             {
-                a.Source = FileAction.Full;
+                a.Source = FileAction.Download;
                 a.Chunks = null;
                 consider(entry.Object, entry.ObjectSize, entry.Size);
                 return need;
@@ -788,7 +788,7 @@ namespace Ralvelin.Updater.Core.Install
             if (!_store.Has(entry.ChunkIndex))
                 await _store.EnsureSmallAsync(_source.ObjectUri(plan.Manifest.ReleaseId, entry.ChunkIndex), entry.ChunkIndex, ct).ConfigureAwait(false);
             var index = ChunkIndex.Parse(_store.ReadDecoded(entry.ChunkIndex, ct));
-            a.Source = FileAction.CopyChunks;
+            a.Source = FileAction.Rebuild;
             a.Chunks = index.Chunks.Select(c => (c, (LocalChunk)null)).ToList();
             foreach (var c in index.Chunks)
                 consider(c.Object, c.ObjectSize, c.Size);
@@ -1046,13 +1046,13 @@ namespace Ralvelin.Updater.Core.Install
             var keep = new HashSet<string>(_hashes.KnownIndexObjects.Concat(plan.ChunkIndexObjects), StringComparer.Ordinal);
             foreach (var m in plan.Modules)
                 foreach (var a in m.Actions.Where(x => x.Kind != FileActionKind.Remove))
-                    if (a.Source == FileAction.CopyChunks)
+                    if (a.Source == FileAction.Rebuild)
                         foreach (var (c, src) in a.Chunks)
                         {
                             // Only parts that came from the store are deleted.
                             if (src == null && !keep.Contains(c.Object)) _store.Delete(c.Object);
                         }
-                    else if (a.Source == FileAction.Full && !keep.Contains(a.Entry.Object))
+                    else if (a.Source == FileAction.Download && !keep.Contains(a.Entry.Object))
                         _store.Delete(a.Entry.Object);
         }
 
@@ -1063,7 +1063,7 @@ namespace Ralvelin.Updater.Core.Install
             IProgress<string> status, CancellationToken ct)
         {
             var plan = await planner.PlanAsync(manifest, manifestBytes, game, manifest, installedReleaseId,
-                checkAllHashes: true, status, ct).ConfigureAwait(false);
+                forceHash: true, status, ct).ConfigureAwait(false);
 
             var report = new VerifyReport { RepairPlan = plan };
             foreach (var m in plan.Modules)

@@ -90,7 +90,7 @@ namespace Ralvelin.Updater.Core.Install
         }
 
         /// <summary>The per-kind install sentence.</summary>
-        internal static string InstallText(ProblemKind kind, Exception ex, bool rolledBack)
+        internal static string InstallText(ProblemKind kind, Exception ex, bool rolledBack = false)
         {
             // rolledBack picks the stronger "previous files still in place" sentence; false only
             // promises the game folder is untouched.

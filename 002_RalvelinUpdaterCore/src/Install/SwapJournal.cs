@@ -30,7 +30,7 @@ namespace Ralvelin.Updater.Core.Install {
         public string TargetPath(string rel) => InstallPlanner.ToLocal(ModuleFolder!, rel);
         public void Save(IFileSystem fs) {
             var ops = Ops.Select(o => (object)new JsonObject { ["kind"] = o.kind.ToString(), ["path"] = o.path }).ToList();
-            var txt = Json.Json.Write(new JsonObject { ["state"] = State, ["releaseId"] = ReleaseId, ["backupDir"] = BackupDir, ["ops"] = ops }, indent: true, forSigning: false);
+            var txt = Json.Json.Write(new JsonObject { ["state"] = State, ["releaseId"] = ReleaseId, ["backupDir"] = BackupDir, ["ops"] = ops }, pretty: true, forSigning: false);
             var file = JournalFile(ModuleFolder!); fs.CreateDirectory(Path.GetDirectoryName(file)!);
             // Durable publish: a kill between write and move must leave the previous
             // journal (or none), never a half-written one — recovery keys off it.
@@ -50,7 +50,7 @@ namespace Ralvelin.Updater.Core.Install {
             // Every path is rejected unless RelativePath.IsSafe accepts it, so an edited journal
             // cannot direct recovery outside the module folder; an unknown kind throws from
             // Enum.Parse.
-            foreach (var op in o.Objs("ops")) { var path = op.Str("path"); if (!RelativePath.IsSafe(path)) throw new InvalidDataException("Unsafe path in swap journal: " + path); j.Ops.Add(((FileActionKind)Enum.Parse(typeof(FileActionKind), op.Str("kind")), path)); }
+            foreach (var op in o.Objs("ops")) { var path = op.Str("path"); if (!RelativePath.IsSafe(path, out _)) throw new InvalidDataException("Unsafe path in swap journal: " + path); j.Ops.Add(((FileActionKind)Enum.Parse(typeof(FileActionKind), op.Str("kind")), path)); }
             return j;
         }
     }

@@ -1,5 +1,4 @@
 using System;
-using Ralvelin.Releases.Model;
 
 namespace Ralvelin.Updater.Core.Model
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Ralvelin.Updater.Core.Json;
 using Ralvelin.Updater.Core.Schedule;
-using Ralvelin.Updater.Core.Updates;
 
 namespace Ralvelin.Updater.Core.News;
 

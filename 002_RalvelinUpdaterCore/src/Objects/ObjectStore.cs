@@ -156,7 +156,7 @@ namespace Ralvelin.Updater.Core.Objects
 				{
 					// Written whole: a small file, the whole download already succeeded.
 					_fs.CreateDirectory(Path.GetDirectoryName(final));
-					using (Stream o = _fs.OpenWrite(final + ".part", overwrite: false)) o.Write(enc, 0, enc.Length);
+					using (Stream o = _fs.OpenWrite(final + ".part", append: false)) o.Write(enc, 0, enc.Length);
 					if (!_fs.FileExists(final)) _fs.MoveFile(final + ".part", final);
 					else _fs.DeleteFile(final + ".part");
 					return;

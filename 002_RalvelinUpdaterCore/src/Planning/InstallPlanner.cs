@@ -97,7 +97,7 @@ namespace Ralvelin.Updater.Core.Planning
                 // The verifier decides presence and size only; the loop below hashes just the
                 // files it marked Ok, through the hash cache, so a file whose size already differs
                 // is never hashed.
-                var check = InstalledModuleVerifier.Verify(folder, m, InstallCheckMode.Hash, 4, null, ct, PathComparer);
+                var check = InstalledModuleVerifier.Verify(folder, m, InstallCheckMode.SizeOnly, 4, null, ct, PathComparer);
                 int n = 0;
                 foreach (var file in check.Files.Where(f => f.State == InstalledFileState.Ok))
                 {
@@ -106,16 +106,16 @@ namespace Ralvelin.Updater.Core.Planning
                     try
                     {
                         // forceHash bypasses cached hashes; a hash that differs demotes the file
-                        // from Ok to Changed, which makes it a download or reuse candidate.
+                        // from Ok to HashDiffers, which makes it a download or reuse candidate.
                         file.ActualSha256 = _hashes.Hash(file.FullPath, forceHash, ct);
                         if (file.ActualSha256 != file.Expected.Sha256)
                         {
-                            file.State = InstalledFileState.Changed;
+                            file.State = InstalledFileState.HashDiffers;
                         }
                     }
                     catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException)
                     {
-                        file.State = InstalledFileState.ReadError;
+                        file.State = InstalledFileState.Unreadable;
                         file.Error = ex.Message;
                     }
                 }
@@ -166,7 +166,7 @@ namespace Ralvelin.Updater.Core.Planning
                     }
                 }
                 foreach (var f in check.Files.Where(x => x.Expected.Chunked && x.State != InstalledFileState.Missing
-                    && x.State != InstalledFileState.ReadError))
+                    && x.State != InstalledFileState.Unreadable))
                 {
                     try
                     {
@@ -257,14 +257,14 @@ namespace Ralvelin.Updater.Core.Planning
                             plan.WorkshopReusedBytes += pf.Target.Size;
                         }
                         break;
-                    case FileAction.Patched:
-                    case FileAction.Store:
-                        // A patched file is fetched as a whole object from the store, the same as
-                        // Store.
-                        action.Source = FileAction.Store;
+                    case FileAction.FromCache:
+                    case FileAction.Download:
+                        // A cached file is fetched as a whole object through the store, the same
+                        // as a download.
+                        action.Source = FileAction.Download;
                         AddDownload(pf.Target.Object, pf.Target.ObjectSize, pf.Target.Size, mod.IsCore());
                         break;
-                    case FileAction.Assemble:
+                    case FileAction.Rebuild:
                         foreach (var (c, lc) in pf.Chunks)
                         {
                             // Each chunk is either reused from a local file, whose stamp is

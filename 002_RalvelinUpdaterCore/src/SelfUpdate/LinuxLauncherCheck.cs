@@ -53,9 +53,9 @@ namespace Ralvelin.Updater.Core.SelfUpdate
         {
             try
             {
-                // With allow404 a missing file comes back as null rather than an exception, which
+                // With allowNotFound a missing file comes back as null rather than an exception, which
                 // is the "not published" case below.
-                var bytes = await _fetch.GetBytesAsync(LatestUri, ct, allow404: true, maxBytes: MaxBytes).ConfigureAwait(false);
+                var bytes = await _fetch.GetBytesAsync(LatestUri, ct, allowNotFound: true, maxBytes: MaxBytes).ConfigureAwait(false);
                 if (bytes == null)
                 {
                     _log?.Write(LogLevel.Detail, "No Linux updater release published yet (linux/latest.json not found).");
@@ -63,7 +63,7 @@ namespace Ralvelin.Updater.Core.SelfUpdate
                 }
                 // The signature sits next to the release file under the same name plus ".sig"; a
                 // missing one comes back as null and Evaluate decides what that means.
-                var sig = await _fetch.GetBytesAsync(new Uri(LatestUri.ToString() + ".sig"), ct, allow404: true, maxBytes: MaxBytes).ConfigureAwait(false);
+                var sig = await _fetch.GetBytesAsync(new Uri(LatestUri.ToString() + ".sig"), ct, allowNotFound: true, maxBytes: MaxBytes).ConfigureAwait(false);
 
                 UpdaterLatest latest;
                 var refused = Evaluate(bytes, sig, out latest);

@@ -182,13 +182,13 @@ namespace Ralvelin.Updater.Core.SelfUpdate
             // A channel manifest that is not there falls back to latest.json.
             var name = LatestFileName(channel);
             var uri = new Uri(_ep.Base, "files/updater/" + name);
-            var bytes = await _fetch.GetBytesAsync(uri, ct, allow404: true, maxBytes: 64 * 1024).ConfigureAwait(false);
+            var bytes = await _fetch.GetBytesAsync(uri, ct, allowNotFound: true, maxBytes: 64 * 1024).ConfigureAwait(false);
             // The fallback fetches a separate endpoint, and the signature below is then read next
             // to whichever file was used.
-            if (bytes == null && name != "latest.json") { uri = _ep.UpdaterLatest; bytes = await _fetch.GetBytesAsync(uri, ct, allow404: true, maxBytes: 64 * 1024).ConfigureAwait(false); }
+            if (bytes == null && name != "latest.json") { uri = _ep.UpdaterLatest; bytes = await _fetch.GetBytesAsync(uri, ct, allowNotFound: true, maxBytes: 64 * 1024).ConfigureAwait(false); }
             if (bytes == null) { _log?.Write(LogLevel.Detail, "No updater release published yet (latest.json not found)."); return null; }
 
-            var sig = await _fetch.GetBytesAsync(new Uri(uri.ToString() + ".sig"), ct, allow404: true, maxBytes: 64 * 1024).ConfigureAwait(false);
+            var sig = await _fetch.GetBytesAsync(new Uri(uri.ToString() + ".sig"), ct, allowNotFound: true, maxBytes: 64 * 1024).ConfigureAwait(false);
             // No key compiled in: do not refuse.
             if (sig == null && _keys.Count > 0) { throw new SelfUpdateException("The updater release file (latest.json) is not signed with the RalveLin team key. Ignored."); }
             bool releaseKeySigned = false;
