@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using RalveLin.Releases.Model;
 using Ralvelin.Updater.Core.Game;
+using Ralvelin.Updater.Core.Game.Linux;
 using Ralvelin.Updater.Core.Install;
 using Ralvelin.Updater.Core.IO;
 using Ralvelin.Updater.Core.Json;
@@ -49,7 +50,8 @@ namespace Ralvelin.Updater.Core
             Source = new HttpReleaseSource(Endpoints, Fetcher);
             Store = new ObjectStore(Paths, Fs, Fetcher, Log);
             Hashes = new HashCache(Paths.HashCacheFile, Fs);
-            Locator = locator ?? new DetectionGameLocator();
+            // Windows has the detection library; elsewhere the game is found in Steam's Linux libraries.
+            Locator = locator ?? (OsPath.IsWindows ? (IGameLocator)new DetectionGameLocator() : new LinuxSteamLocator(fs: Fs));
             // With AllowUnsigned set, every manifest is accepted unless a verifier is passed in;
             // otherwise only releases signed by the configured trusted keys pass.
             Verifier = verifier ?? (config.AllowUnsigned ? (IManifestVerifier)new DevAcceptAllVerifier() : new ReleaseSignatureVerifier(config.TrustedKeysPem));
@@ -57,7 +59,7 @@ namespace Ralvelin.Updater.Core
             Support = new SupportClient(Fetcher, Endpoints);
             Planner = new InstallPlanner(Fs, Hashes, Store, Source, Paths, Log);
             Engine = new InstallEngine(Fs, Paths, Store, Source, Queue, Hashes,
-                                       processes ?? new SystemProcessProbe(), lockFinder, Log,
+                                       processes ?? (OsPath.IsWindows ? (IProcessProbe)new SystemProcessProbe() : new LinuxProcessProbe()), lockFinder, Log,
                                        new EngineOptions { Connections = config.Connections });
             SelfUpdate = new SelfUpdater(Endpoints, Fetcher, Paths, config.TrustedKeysPem,
                                        authenticode, Log, config.AppVersion, config.CurrentExe);
