@@ -18,12 +18,12 @@ namespace RalveLin.Stubs.WindowsHost
         public MappedFileSystem(string cDrive) { AddDrive('C', cDrive); }
 
         /// <summary>The fixed drives: letter to the folder that stands for its root.</summary>
-        public SortedDictionary<char, string> Drives { get; } = new();
+        private SortedDictionary<char, string> Drives { get; } = new();
 
         public void AddDrive(char letter, string folder) { Drives[char.ToUpperInvariant(letter)] = Path.GetFullPath(folder); }
 
         /// <summary>The real path for a Windows drive path, or null when the path names no drive.</summary>
-        public string Map(string windowsPath)
+        private string Map(string windowsPath)
         {
             string p = PathUtil.Normalize(windowsPath);
             if (p == null || p.Length < 3 || p[1] != ':' || p[2] != '\\' || !Drives.TryGetValue(p[0], out string real)) { return null; }
