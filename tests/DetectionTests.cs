@@ -37,6 +37,8 @@ namespace Program.Tests
             Game(t, "E/Epic/Bannerlord");
             t.Write("C/ProgramData/Epic/EpicGamesLauncher/Data/Manifests/B.item", "{\"AppName\":\"Chickadee\",\"InstallLocation\":\"E:\\\\Epic\\\\Old\"}");
             t.Write("E/Epic/Old/readme.txt");
+            // A half-written manifest gives a hint in the parser's own words.
+            t.Write("C/ProgramData/Epic/EpicGamesLauncher/Data/Manifests/C.item", "{\"AppName\":\"Chickadee\",");
 
             var result = GameLocator.FindAll(host.Access);
 
@@ -45,6 +47,7 @@ namespace Program.Tests
             Assert.All(result.Installs, i => Assert.True(i.Writable));
             var rejected = Assert.Single(result.Report.Rejected);
             Assert.Equal((@"E:\Epic\Old", RejectionReason.NoGameExecutable), (rejected.Path, rejected.Reason));
+            Assert.Contains(@"Manifests\C.item: Expected string at 23", Assert.Single(result.Report.Hints));
         }
 
         [Fact]

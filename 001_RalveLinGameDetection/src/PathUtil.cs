@@ -57,8 +57,11 @@ namespace RalveLin.GameDetection
                 if (token == ".") { continue; }
                 if (token == "..")
                 {
-                    // Example: C:\a\..\.. gives C:\, and \\srv\share\.. stays \\srv\share.
-                    int floor = unc ? 2 : 1; // never climb above the share (\\server\share) or the root
+                    // Example: C:\a\..\.. gives C:\, and \\srv\share\.. stays \\srv\share. A relative
+                    // path has no root to stop at, so a ".." past its start stays: a\..\..\b gives ..\b.
+                    bool relative = !unc && (stack.Count == 0 || !IsDriveToken(stack[0]));
+                    if (relative && (stack.Count == 0 || stack[stack.Count - 1] == "..")) { stack.Add(".."); continue; }
+                    int floor = unc ? 2 : relative ? 0 : 1; // never climb above the share (\\server\share) or the root
                     if (stack.Count > floor) { stack.RemoveAt(stack.Count - 1); }
                     continue;
                 }

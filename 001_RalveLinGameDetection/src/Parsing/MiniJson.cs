@@ -100,7 +100,7 @@ namespace RalveLin.GameDetection.Parsing
 
         private static string ReadString(string s, ref int i)
         {
-            if (s[i] != '"') throw new FormatException("Expected string at " + i);
+            if (i >= s.Length || s[i] != '"') throw new FormatException("Expected string at " + i);
             i++;
             var sb = new StringBuilder();
             while (i < s.Length)
@@ -124,6 +124,7 @@ namespace RalveLin.GameDetection.Parsing
                     case 'u':
                         // Exactly four hex digits form one UTF-16 unit. A surrogate pair arrives
                         // as two escapes, and the two units are appended in turn.
+                        if (i + 4 > s.Length) throw new FormatException("Truncated escape at " + i);
                         sb.Append((char)int.Parse(s.Substring(i, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture));
                         i += 4;
                         break;

@@ -76,7 +76,7 @@ namespace RalveLin.GameDetection.Sources
                     StoreLookup(ctx, store, ("shortcut " + lnk + " -> " + target.TargetPath + " " +
                                     target.Arguments).TrimEnd(), list);
                 }
-                else if (nameMatch || targetIsGame)
+                else if ((nameMatch || targetIsGame) && !IsLauncher(targetName))
                 {
                     list.Add(new Candidate(target.TargetPath, Kind,
                         "shortcut " + lnk + " -> " + target.TargetPath, GameStore.Unknown, true));
@@ -165,6 +165,15 @@ namespace RalveLin.GameDetection.Sources
                 return GameStore.Gog;
 
             return GameStore.Unknown;
+        }
+
+        /// <summary>The launchers that StoreFromLauncherShortcut knows; their own path is never the game.</summary>
+        private static bool IsLauncher(string targetFileName)
+        {
+            return targetFileName != null &&
+                   (string.Equals(targetFileName, "steam.exe", StringComparison.OrdinalIgnoreCase) ||
+                    targetFileName.StartsWith("EpicGamesLauncher", StringComparison.OrdinalIgnoreCase) ||
+                    targetFileName.StartsWith("GalaxyClient", StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>

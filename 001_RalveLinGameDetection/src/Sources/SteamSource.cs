@@ -69,7 +69,11 @@ namespace RalveLin.GameDetection.Sources
                 })
                 {
                     if (!ctx.Fs.FileExists(vdf)) continue;
-                    foreach (var lib in ParseLibraryFolders(ctx.Fs.ReadAllText(vdf), out var containingApp))
+                    List<string> listed;
+                    HashSet<string> containingApp;
+                    // Like a damaged manifest below, a damaged list loses only its own libraries.
+                    try { listed = ParseLibraryFolders(ctx.Fs.ReadAllText(vdf), out containingApp); } catch { continue; }
+                    foreach (var lib in listed)
                     {
                         AddLibrary(lib, root.Value + " -> " + vdf);
                         // Both sides are normalized by ParseLibraryFolders, so the membership test
