@@ -125,6 +125,14 @@ namespace Program.Tests
             Assert.Equal(0, again.code);
             Assert.Contains("planDownloadObjects=0", again.lines);
             Assert.Contains("install=nothing to do", again.lines);
+
+            // A home where the installed manifest can't be written still installs and records it.
+            using var blocked = new TempTree();
+            var (game2, home2) = Fresh(blocked);
+            Directory.CreateDirectory(Path.Combine(home2, "installed-manifest.json"));
+            var third = Run(Config(), "--game", game2);
+            Assert.Equal((0, "install=ok"), (third.code, third.lines.Single(l => l.StartsWith("install="))));
+            Assert.Contains(lines.Single(l => l.StartsWith("installed=")).Substring(10), File.ReadAllText(Path.Combine(home2, "state.json")));
         }
 
         [Fact]

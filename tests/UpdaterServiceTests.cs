@@ -128,6 +128,14 @@ namespace Program.Tests
             Assert.Equal(older, service.State.InstalledReleaseId);
             Assert.Equal("first", File.ReadAllText(Path.Combine(s.Game, "Modules", "RalveLinEvent", "readme.txt")));
             Assert.Null(service.State.AllowRollbackTo);
+
+            // An older release whose files are already on disk is adopted without an install, and
+            // that uses up its permission as well.
+            string same = s.Publish(January.AddDays(-1), "first");
+            Assert.True(service.CheckAsync().GetAwaiter().GetResult().RollbackOffered);
+            service.AcceptRollback(same);
+            Assert.False(service.CheckAsync().GetAwaiter().GetResult().Plan.HasChanges);
+            Assert.Equal((same, null), (service.State.InstalledReleaseId, service.State.AllowRollbackTo));
         }
 
         [Fact]
@@ -201,6 +209,8 @@ namespace Program.Tests
             Assert.Equal(new[] { SelfUpdateProbation.Verdict.OnProbation, SelfUpdateProbation.Verdict.OnProbation, SelfUpdateProbation.Verdict.RollBack }, verdicts);
             Assert.True(SelfUpdateSwap.Rollback(paths, null).Swapped);
             Assert.Equal("old updater", File.ReadAllText(paths.InstalledExe));
+            // A newer updater started by the self-update takes over from the running one; an older one does not.
+            Assert.Equal((true, false), (SecondStartPolicy.ShouldTakeOver("0.2.0", "1.2.3"), SecondStartPolicy.ShouldTakeOver("1.2.3", "0.2.0")));
         }
 
         [Fact]

@@ -325,6 +325,9 @@ namespace Ralvelin.Updater.Core
                     // Saving the manifest here keeps InstalledForPlanning matching the newly
                     // adopted InstalledReleaseId.
                     SaveInstalledManifest(manifestBytes);
+                    // Adopting uses up the rollback permission as installing does, so a later
+                    // replay of this release is refused again.
+                    if (State.AllowRollbackTo == manifest.ReleaseId) State.AllowRollbackTo = null;
                 }
                 SaveState();
 
@@ -351,6 +354,7 @@ namespace Ralvelin.Updater.Core
             if (bytes == null) return;
             try { System.IO.Directory.CreateDirectory(Paths.Home); System.IO.File.WriteAllBytes(InstalledManifestFile, bytes); LoadInstalledManifest(); }
             catch (System.IO.IOException) { }
+            catch (UnauthorizedAccessException) { }
         }
 
         public async Task<string> InstallAsync(InstallPlan plan, IProgress<EngineProgress> progress = null, CancellationToken ct = default)

@@ -41,6 +41,12 @@ namespace Ralvelin.Updater.Core.IO
         /// </summary>
         void MoveFile(string source, string destination);
 
+        /// <summary>
+        /// Puts the source in the existing destination's place in one step, so a crash leaves
+        /// one of the two there, never neither.
+        /// </summary>
+        void ReplaceFile(string source, string destination);
+
         /// <summary>Throws when the destination exists and overwrite is false.</summary>
         void CopyFile(string source, string destination, bool overwrite);
 

@@ -192,8 +192,9 @@ namespace Ralvelin.Updater.Core.Install
                                 if (!await _queue.HeartbeatAsync(slot, hbCts.Token).ConfigureAwait(false))
                                 {
                                     _log?.Write(LogLevel.Warn, "The download slot expired; asking for a new one.");
-                                    slot = await _queue.AcquireAsync(installId, null, hbCts.Token).ConfigureAwait(false);
-                                    if (slot == null) return;
+                                    var renewed = await _queue.AcquireAsync(installId, null, hbCts.Token).ConfigureAwait(false);
+                                    if (renewed == null) return;
+                                    slot = renewed;
                                 }
                             }
                         });

@@ -38,10 +38,10 @@ namespace Ralvelin.Updater.Core.Install {
             // Flush(true) forces the bytes to disk before the move; a non-FileStream writer gets
             // no such guarantee.
             using (var w = fs.OpenWrite(tmp, append: false)) { w.Write(bytes, 0, bytes.Length); if (w is FileStream fsh) fsh.Flush(true); }
-            // The old journal is deleted before the move, so a crash in between leaves only the
-            // .tmp file and no journal.
-            if (fs.FileExists(file)) fs.DeleteFile(file);
-            fs.MoveFile(tmp, file);
+            // The new journal replaces the old one in one step, so a crash leaves one of the two,
+            // never no journal; File.Replace needs the target to exist, hence the move on the first save.
+            if (fs.FileExists(file)) fs.ReplaceFile(tmp, file);
+            else fs.MoveFile(tmp, file);
         }
         public static SwapJournal? Load(IFileSystem fs, string moduleFolder) {
             var file = JournalFile(moduleFolder); if (!fs.FileExists(file)) return null;

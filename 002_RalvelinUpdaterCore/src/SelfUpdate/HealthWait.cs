@@ -53,7 +53,7 @@ namespace Ralvelin.Updater.Core.SelfUpdate
         /// <summary>Replace the owner when the sender is strictly newer, or when its version is unknown
         /// (an older updater without the field).</summary>
         public static bool ShouldTakeOver(string myVersion, string peerVersion)
-            => peerVersion == null || AppVersions.Compare(myVersion, peerVersion) > 0;
+            => peerVersion == null || AppVersions.Compare(peerVersion, myVersion) > 0;
 
         /// <summary>Drive the owner's channel. Bounded: it never waits longer than the exit bound.</summary>
         public static SecondStartOutcome Run(IInstanceChannel c, bool takeOver,

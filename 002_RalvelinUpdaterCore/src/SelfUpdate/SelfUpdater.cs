@@ -114,8 +114,15 @@ namespace Ralvelin.Updater.Core.SelfUpdate
             if (pa == null && pb == null) { return 0; }
             if (pa == null) { return 1; }   // 0.2.1 is newer than 0.2.1-rc.1
             if (pb == null) { return -1; }
-            // Pre-releases compare as ordinal strings, so "rc.10" sorts before "rc.2".
-            return string.CompareOrdinal(pa, pb);
+            // Pre-releases compare part by part, numbers by value, so "rc.10" sorts after "rc.2".
+            string[] xa = pa.Split('.'), xb = pb.Split('.');
+            for (int i = 0; i < Math.Min(xa.Length, xb.Length); i++)
+            {
+                int na, nb;
+                int d = int.TryParse(xa[i], out na) && int.TryParse(xb[i], out nb) ? na.CompareTo(nb) : string.CompareOrdinal(xa[i], xb[i]);
+                if (d != 0) { return Math.Sign(d); }
+            }
+            return xa.Length.CompareTo(xb.Length);
         }
     }
 
