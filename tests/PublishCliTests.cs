@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using RalveLin.Releases.Json;
+using RalveLin.Releases.Model;
 using RalveLin.Releases.Signing;
 using Xunit;
 using Cli = RalveLin.Publish.Program;
@@ -109,6 +110,10 @@ namespace Program.Tests
             Assert.False(File.Exists(Path.Combine(Releases(t), "channels.json")));
             string id = Directory.GetDirectories(Releases(t)).Select(Path.GetFileName).Single(n => !n.StartsWith("."));
             string manifest = Path.Combine(Releases(t), id, "manifest.json");
+            // A first release that names its queue endpoint has no live endpoints to keep.
+            var drafted = ManifestCodec.Parse(File.ReadAllBytes(manifest));
+            drafted.Endpoints = new ReleaseEndpoints { Base = "https://example.org", Queue = "https://example.org/api/queue" };
+            File.WriteAllBytes(manifest, ManifestCodec.ToCanonicalBytes(drafted));
 
             var review = Run("review", "--releases-root", Releases(t), "--trusted", pub, "--modules-root", Path.Combine(t.Root, "mods"));
             Assert.Equal(0, review.code);

@@ -40,6 +40,13 @@ namespace Program.Tests
             byte[] bytes = File.ReadAllBytes(Path.Combine(first.ReleaseDir, "manifest.json"));
 
             Assert.Equal(bytes, ManifestCodec.ToCanonicalBytes(ManifestCodec.Parse(bytes)));
+            // A newer publisher's keys inside a file, dependency or scene entry ride along too.
+            var newer = JsonParser.Parse(bytes).AsObject();
+            var alpha = newer["modules"].AsArray()[0].AsObject();
+            alpha["files"].AsArray()[0].AsObject()["mode"] = "0644";
+            alpha["dependsOn"] = new JsonArray(new JsonNode[] { new JsonObject { ["id"] = "Native", ["since"] = "v1.2" } });
+            alpha["scenes"] = new JsonArray(new JsonNode[] { new JsonObject { ["name"] = "Main", ["uniqueToken"] = "T", ["revision"] = "1", ["lighting"] = "dusk" } });
+            Assert.Equal(newer.ToCanonicalBytes(), ManifestCodec.ToCanonicalBytes(ManifestCodec.Parse(newer.ToCanonicalBytes())));
             Assert.Equal(first.ReleaseId, second.ReleaseId);
             Assert.Matches(@"^20260102-030405-[0-9a-f]{8}$", first.ReleaseId);
             // Sorted keys, no whitespace, raw UTF-8, escapes only where JSON needs them.
@@ -136,6 +143,10 @@ namespace Program.Tests
                 Assert.Equal(chunk, TransportCodecs.Get(encoded.Extension).Decode(encoded.Bytes, chunk.Length));
             }
             Assert.Equal(new[] { "zst", "raw" }, chunks.Take(2).Select(c => TransportCodecs.EncodeBest(new ArraySegment<byte>(c)).Extension));
+            // A zstd object cut off mid-frame is refused when streamed, not read as a shorter file.
+            byte[] zst = ZstdCodec.Instance.Encode(new ArraySegment<byte>(chunks[0]));
+            using (var cut = ZstdCodec.Instance.OpenDecoded(new MemoryStream(zst, 0, zst.Length / 2)))
+                Assert.ThrowsAny<IOException>(() => cut.CopyTo(Stream.Null));
         }
 
         private static ManifestFile FileOf(string path, byte[] bytes)

@@ -13,6 +13,7 @@ public sealed class SceneInfo
     public string Name { get; set; }          // "Main", "Battle_Town"
     public string UniqueToken { get; set; }   // "CalradiaCustomBattle_Main"
     public string Revision { get; set; }
+    public JsonObject Extra { get; set; } = new JsonObject();
 }
 
 /// <summary>manifest.json is not in the form the contract describes (CONTRACTS §8).</summary>
@@ -85,7 +86,7 @@ public static class ManifestCodec
             // yields the same canonical bytes as a manifest that never had them.
             if (d.Version != null) o["version"] = d.Version;
             if (d.Optional) o["optional"] = true;
-            return (JsonNode)o;
+            return (JsonNode)Carry(o, d.Extra);
         }));
         j["workshopItem"] = mod.WorkshopItem;
         j["files"] = new JsonArray(mod.Files.Select(f =>
@@ -104,10 +105,10 @@ public static class ManifestCodec
             }
             else
                 o["object"] = f.Object;
-            return (JsonNode)o;
+            return (JsonNode)Carry(o, f.Extra);
         }));
         j["scenes"] = new JsonArray(mod.Scenes.Select(s =>
-            (JsonNode)new JsonObject { ["name"] = s.Name, ["uniqueToken"] = s.UniqueToken, ["revision"] = s.Revision }));
+            (JsonNode)Carry(new JsonObject { ["name"] = s.Name, ["uniqueToken"] = s.UniqueToken, ["revision"] = s.Revision }, s.Extra)));
         return j;
     }
 
@@ -186,7 +187,8 @@ public static class ManifestCodec
                 {
                     Id = Str(dep, "id", at),
                     Version = Str(dep, "version", at),
-                    Optional = dep["optional"]?.AsBool() ?? false
+                    Optional = dep["optional"]?.AsBool() ?? false,
+                    Extra = ExtraOf(dep, DependencyKeys)
                 });
             }
         }
@@ -207,7 +209,8 @@ public static class ManifestCodec
                 ObjectSize = Long(f, "objectSize", at) ?? throw new ManifestFormatException($"{at}.objectSize is missing"),
                 Exec = f["exec"]?.AsBool() ?? false,
                 Chunked = f["chunked"]?.AsBool() ?? false,
-                ChunkIndex = Str(f, "chunkIndex", at)
+                ChunkIndex = Str(f, "chunkIndex", at),
+                Extra = ExtraOf(f, FileKeys)
             });
         }
         if (o["scenes"] is JsonArray scenes)
@@ -221,7 +224,8 @@ public static class ManifestCodec
                 {
                     Name = Str(s, "name", at),
                     UniqueToken = Str(s, "uniqueToken", at),
-                    Revision = Str(s, "revision", at)
+                    Revision = Str(s, "revision", at),
+                    Extra = ExtraOf(s, SceneKeys)
                 });
             }
         }
@@ -237,6 +241,31 @@ public static class ManifestCodec
 
     private static readonly string[] ModuleKeys =
         { "id", "name", "version", "folder", "role", "dependsOn", "workshopItem", "files", "scenes" };
+
+    // Like a module's, the keys of a dependency, file or scene entry that this build does not
+    // model are carried through, so a newer manifest re-serialises to its signed bytes.
+    private static readonly string[] DependencyKeys = { "id", "version", "optional" };
+
+    private static readonly string[] FileKeys =
+        { "path", "size", "sha256", "object", "objectSize", "exec", "chunked", "chunkIndex" };
+
+    private static readonly string[] SceneKeys = { "name", "uniqueToken", "revision" };
+
+    private static JsonObject ExtraOf(JsonObject o, string[] known)
+    {
+        var extra = new JsonObject();
+        foreach (var kv in o)
+            if (!known.Contains(kv.Key)) extra[kv.Key] = kv.Value;
+        return extra;
+    }
+
+    /// <summary>Adds an entry's carried-through keys; a model key already written wins.</summary>
+    private static JsonObject Carry(JsonObject o, JsonObject extra)
+    {
+        foreach (var kv in extra ?? new JsonObject())
+            if (!o.ContainsKey(kv.Key)) o[kv.Key] = kv.Value;
+        return o;
+    }
 
     private static string Str(JsonObject o, string key, string where)
     {

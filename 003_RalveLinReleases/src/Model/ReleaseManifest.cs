@@ -124,6 +124,7 @@ namespace RalveLin.Releases.Model
         public string Id { get; set; }
         public string Version { get; set; }
         public bool Optional { get; set; }
+        public JsonObject Extra { get; set; } = new JsonObject();
     }
 
     /// <summary>
@@ -147,6 +148,7 @@ namespace RalveLin.Releases.Model
         public bool Exec { get; set; }
         public bool Chunked { get; set; }
         public string ChunkIndex { get; set; }
+        public JsonObject Extra { get; set; } = new JsonObject();
 
         /// <summary>The only stored object for a plain file; the index object for a
         /// chunked one.</summary>

@@ -182,8 +182,8 @@ namespace RalveLin.Releases.Publishing
                 Url = url,
                 Sha256 = sha,
                 Size = bytes.Length,
-                ReleasedAt = (req.NowUtc ?? DateTime.UtcNow)
-                    .ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
+                ReleasedAt = ReleasePublisher.Utc(req.NowUtc ?? DateTime.UtcNow)
+                    .ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
                 Signed = false,
             };
             // Validated before any manifest file is written, so an invalid one never replaces the

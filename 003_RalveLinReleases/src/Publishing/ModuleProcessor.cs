@@ -166,58 +166,68 @@ namespace RalveLin.Releases.Publishing
             // most `parallel` copies wait or run at once.
             using (var gate = new SemaphoreSlim(Math.Max(1, parallel)))
             {
-                using (var whole = System.Security.Cryptography.SHA256.Create())
-                using (var stream = Sha256Util.OpenSequential(f.FullPath))
+                try
                 {
-                    FastCdc.Contract.Split(stream,
-                        (chunk, offset) =>
-                        {
-                            // One pass over the bytes handles both hashes, so the file is read
-                            // only once.
-                            whole.TransformBlock(chunk.Array, chunk.Offset, chunk.Count, null, 0);
-
-                            // The chunk buffer is owned by the splitter, so anything that outlives
-                            // this callback must use its own copy.
-                            string sha = Sha256Util.Of(chunk);
-                            var row = new ChunkRef { Sha256 = sha, Size = chunk.Count };
-                            // Rows are appended in stream order and filled later by tasks, so the
-                            // index order matches file offsets.
-                            index.Chunks.Add(row);
-                            onBytes(chunk.Count);
-
-                            // A body already present in the store, or any body when only a fast
-                            // plan is made, is filled in right away; nothing of it is copied.
-                            // Other bodies are copied and handed to a task, so encoding of
-                            // distinct bodies proceeds in parallel and reading overlaps with that work.
-                            StoredObject hit;
-                            // PlanFast never encodes, so there is nothing to run in parallel and
-                            // no copy is needed.
-                            if (mode == ProcessMode.PlanFast || store.TryGetExisting(sha, out hit))
+                    using (var whole = System.Security.Cryptography.SHA256.Create())
+                    using (var stream = Sha256Util.OpenSequential(f.FullPath))
+                    {
+                        FastCdc.Contract.Split(stream,
+                            (chunk, offset) =>
                             {
-                                Fill(row, Resolve(sha, chunk, store, mode), objects, ref estimated);
-                            }
-                            else
-                            {
-                                var copy = new byte[chunk.Count];
-                                Buffer.BlockCopy(chunk.Array, chunk.Offset, copy, 0, chunk.Count);
-                                // Blocks the reading thread until a slot frees, so reading pauses
-                                // rather than piling up copies.
-                                gate.Wait();
-                                pending.Add(Task.Run(() =>
+                                // One pass over the bytes handles both hashes, so the file is read
+                                // only once.
+                                whole.TransformBlock(chunk.Array, chunk.Offset, chunk.Count, null, 0);
+
+                                // The chunk buffer is owned by the splitter, so anything that outlives
+                                // this callback must use its own copy.
+                                string sha = Sha256Util.Of(chunk);
+                                var row = new ChunkRef { Sha256 = sha, Size = chunk.Count };
+                                // Rows are appended in stream order and filled later by tasks, so the
+                                // index order matches file offsets.
+                                index.Chunks.Add(row);
+                                onBytes(chunk.Count);
+
+                                // A body already present in the store, or any body when only a fast
+                                // plan is made, is filled in right away; nothing of it is copied.
+                                // Other bodies are copied and handed to a task, so encoding of
+                                // distinct bodies proceeds in parallel and reading overlaps with that work.
+                                StoredObject hit;
+                                // PlanFast never encodes, so there is nothing to run in parallel and
+                                // no copy is needed.
+                                if (mode == ProcessMode.PlanFast || store.TryGetExisting(sha, out hit))
                                 {
-                                    try
+                                    Fill(row, Resolve(sha, chunk, store, mode), objects, ref estimated);
+                                }
+                                else
+                                {
+                                    var copy = new byte[chunk.Count];
+                                    Buffer.BlockCopy(chunk.Array, chunk.Offset, copy, 0, chunk.Count);
+                                    // Blocks the reading thread until a slot frees, so reading pauses
+                                    // rather than piling up copies.
+                                    gate.Wait();
+                                    pending.Add(Task.Run(() =>
                                     {
-                                        // Resolve here never yields an estimate (PlanFast took the
-                                        // other branch), so the flag is discarded.
-                                        bool e = false;
-                                        Fill(row, Resolve(sha, new ArraySegment<byte>(copy), store, mode), objects, ref e);
-                                    }
-                                    finally { gate.Release(); }
-                                }));
-                            }
-                        });
-                    whole.TransformFinalBlock(new byte[0], 0, 0);
-                    index.Sha256 = Sha256Util.Hex(whole.Hash);
+                                        try
+                                        {
+                                            // Resolve here never yields an estimate (PlanFast took the
+                                            // other branch), so the flag is discarded.
+                                            bool e = false;
+                                            Fill(row, Resolve(sha, new ArraySegment<byte>(copy), store, mode), objects, ref e);
+                                        }
+                                        finally { gate.Release(); }
+                                    }));
+                                }
+                            });
+                        whole.TransformFinalBlock(new byte[0], 0, 0);
+                        index.Sha256 = Sha256Util.Hex(whole.Hash);
+                    }
+                }
+                catch
+                {
+                    // The chunk tasks still use the gate and the store: they finish before either goes,
+                    // and the read error is the one reported.
+                    try { Task.WaitAll(pending.ToArray()); } catch (AggregateException) { }
+                    throw;
                 }
                 // All rows must be filled before the index is serialized or summed.
                 Task.WaitAll(pending.ToArray());

@@ -149,7 +149,7 @@ public static class PendingReviewer
         {
             // This uses string == and is case-sensitive, so a change in letter case or a trailing
             // slash counts as a change.
-            if (ep.Files != liveEp.Files || ep.Queue != liveEp.Queue || ep.Support != liveEp.Support)
+            if (liveManifest != null && (ep.Files != liveEp.Files || ep.Queue != liveEp.Queue || ep.Support != liveEp.Support))
                 review.Errors.Add("the pending release changes the download/queue/support endpoints (" + ep.Files + ", " + ep.Queue + ", " + ep.Support + "): refused");
             // An explicit base URL wins, with trailing slashes trimmed; otherwise the live base is
             // expected; with neither, the base is not checked.

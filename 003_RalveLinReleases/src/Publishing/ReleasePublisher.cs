@@ -142,7 +142,7 @@ namespace RalveLin.Releases.Publishing
                     req.Log?.Report("verifying " + m.ReleaseId + " (decode + hash every object)...");
                     // Verification trusts only the signers' keys here, not req.TrustedKeys; for a
                     // pending release the last argument lets it pass without a signature.
-                    List<TrustedKey> keys = req.Signers.Select(s => new TrustedKey(s.Spki)).ToList();
+                    List<TrustedKey> keys = (req.Signers ?? Enumerable.Empty<ReleaseSigner>()).Select(s => new TrustedKey(s.Spki)).ToList();
                     pub.Verification = ReleaseVerifier.Verify(finalDir, keys,
                         req.Threads, null, !pending);
                     if (!pub.Verification.Ok)
@@ -190,6 +190,12 @@ namespace RalveLin.Releases.Publishing
             }
         }
 
+        /// <summary>A pinned NowUtc in UTC: a local time is converted, one of unspecified kind is taken as UTC.</summary>
+        internal static DateTime Utc(DateTime t)
+        {
+            return (t.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(t, DateTimeKind.Utc) : t).ToUniversalTime();
+        }
+
         /// <summary>
         /// The shared build step: hash the modules in the given mode, assemble
         /// and validate the manifest, diff against the current release.
@@ -210,7 +216,7 @@ namespace RalveLin.Releases.Publishing
                 current = ReleaseFolder.Open(System.IO.Path.Combine(req.ReleasesRoot, oldId));
                 // Both the configured trusted keys and the current signers count, so re-signing
                 // with the same key validates the previous release.
-                List<TrustedKey> trusted = req.TrustedKeys.Concat(req.Signers.Select(s => new TrustedKey(s.Spki))).ToList();
+                List<TrustedKey> trusted = req.TrustedKeys.Concat((req.Signers ?? Enumerable.Empty<ReleaseSigner>()).Select(s => new TrustedKey(s.Spki))).ToList();
                 // An empty key list and a missing signature are reported as invalid but only
                 // produce a warning; the plan still proceeds.
                 plan.CurrentSignature = trusted.Count == 0 ? new SignatureCheck { Valid = false, Message = "not checked (no key given)" } :
@@ -250,7 +256,7 @@ namespace RalveLin.Releases.Publishing
 
             // NowUtc is converted to UTC in case a local time is pinned; both the timestamp and
             // the id derive from this single value.
-            DateTime now = (req.NowUtc ?? DateTime.UtcNow).ToUniversalTime();
+            DateTime now = Utc(req.NowUtc ?? DateTime.UtcNow);
             var manifest = new ReleaseManifest
             {
                 Channel = req.Channel,

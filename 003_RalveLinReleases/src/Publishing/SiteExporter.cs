@@ -36,14 +36,22 @@ namespace RalveLin.Releases.Publishing
             // Not signature-verified here. We re-state what it announces, and flag
             // it when the file looks wrong.
             JsonNode updater = JsonNull.Instance;
-            // A missing Windows latest.json gives updater as null. A file that fails validation is
-            // still published, and its errors go to warnings.
+            // A missing Windows latest.json gives updater as null, and so does an unreadable one,
+            // with a warning. A file that fails validation is still published, and its errors go
+            // to warnings.
             if (updaterLatestPath != null && File.Exists(updaterLatestPath))
             {
-                var latest = UpdaterLatest.Parse(File.ReadAllBytes(updaterLatestPath));
-                var v = latest.Validate();
-                if (!v.IsValid) warnings?.Add("updater latest.json: " + string.Join("; ", v.Errors));
-                updater = latest.ToJson();
+                try
+                {
+                    var latest = UpdaterLatest.Parse(File.ReadAllBytes(updaterLatestPath));
+                    var v = latest.Validate();
+                    if (!v.IsValid) warnings?.Add("updater latest.json: " + string.Join("; ", v.Errors));
+                    updater = latest.ToJson();
+                }
+                catch (Exception e) when (e is IOException || e is FormatException)
+                {
+                    warnings?.Add("updater latest.json unreadable, Windows download not shown: " + e.Message);
+                }
             }
 
             // The Linux launcher's announcement, by default from the /linux/

@@ -215,7 +215,7 @@ namespace RalveLin.Releases.Publishing
                 Url = url,
                 Sha256 = sha,
                 Size = exeBytes.LongLength,
-                ReleasedAt = (req.NowUtc ?? DateTime.UtcNow).ToUniversalTime().ToString(
+                ReleasedAt = ReleasePublisher.Utc(req.NowUtc ?? DateTime.UtcNow).ToString(
                     "yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
                 Signed = auth.Valid,
             };

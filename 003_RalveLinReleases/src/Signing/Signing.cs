@@ -132,8 +132,13 @@ namespace RalveLin.Releases.Signing
             // current user is dropped and only SYSTEM, Administrators and extra accounts remain.
             if (applyAcl) RestrictAcl(tmp, extraAccounts, encrypted, encrypted);
             // Writing to a side file and then replacing means a failure mid-write leaves the
-            // previous key intact.
-            if (File.Exists(path)) File.Replace(tmp, path, null);
+            // previous key intact. File.Replace keeps the replaced file's ACL, so that file gets
+            // the restricted one first.
+            if (File.Exists(path))
+            {
+                if (applyAcl) RestrictAcl(path, extraAccounts, encrypted, encrypted);
+                File.Replace(tmp, path, null);
+            }
             else File.Move(tmp, path);
         }
 

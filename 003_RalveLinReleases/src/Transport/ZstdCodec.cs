@@ -97,8 +97,8 @@ public sealed class ZstdCodec : ITransportCodec
     public Stream OpenDecoded(Stream objectStream)
     {
         // Streaming skips CheckStructure, so the window clamp set next is the only cap on this
-        // path.
-        var d = new DecompressionStream(objectStream, 1 << 20, false, false);
+        // path; the end-of-stream check refuses a frame cut off before its end.
+        var d = new DecompressionStream(objectStream, 1 << 20, true, false);
         d.SetParameter(ZSTD_dParameter.ZSTD_d_windowLogMax, MaxWindowLog);
         return d;
     }
