@@ -97,7 +97,7 @@ namespace RalveLin.GameDetection
 
             // Holds the most descriptive failure seen so far; it is returned only if no level
             // succeeds.
-            RootResolution befuddlingFailure = null;
+            RootResolution bestFailure = null;
             foreach (string folder in levelsToTry)
             {
                 if (!_fs.DirectoryExists(folder))
@@ -155,13 +155,13 @@ namespace RalveLin.GameDetection
                 if (failure != null)
                 {
                     // Prefer the most descriptive failure, but keep looking: an outer folder may be fine.
-                    if (befuddlingFailure == null || Rank(failure.Reason) > Rank(befuddlingFailure.Reason))
-                        befuddlingFailure = failure;
+                    if (bestFailure == null || Rank(failure.Reason) > Rank(bestFailure.Reason))
+                        bestFailure = failure;
                 }
             }
 
             // Reached when no level had an executable or a server/editor layout.
-            return befuddlingFailure
+            return bestFailure
                 ?? Fail(RejectionReason.NoGameExecutable,
                     @"No " + BannerlordConstants.GameExecutable + @" was found in bin\" + BannerlordConstants.BinWin64
                     + @" or bin\" + BannerlordConstants.BinXbox + " at or above this folder.");

@@ -104,7 +104,7 @@ namespace RalveLin.GameDetection.Parsing
 
                 // A header of at least 0x24 carries the Unicode offsets at +28 (base path) and +32
                 // (suffix). When an offset is zero, the ANSI field is used instead.
-                bool linkInfoHasUnicode = (int)linkInfoHeaderSize >= 0x24;
+                bool linkInfoHasUnicode = linkInfoHeaderSize >= 0x24;
                 string pathSuffix = linkInfoHasUnicode && U32(d, li + 32) != 0
                     ? Utf16Z(d, li + (int)U32(d, li + 32))
                     : AnsiZ(d, li + commonPathSuffixOffset);

@@ -42,7 +42,7 @@ namespace RalveLin.GameDetection.Sources
 
                 // Every manifest with a location becomes a candidate; only the strong flag tells
                 // the game apart from other Epic titles.
-                bool strong = string.Equals(appName, "Chickadee", System.StringComparison.OrdinalIgnoreCase)
+                bool strong = string.Equals(appName, BannerlordConstants.EpicAppName, System.StringComparison.OrdinalIgnoreCase)
                               || BannerlordConstants.MatchesName(displayName)
                               || (launchExe != null && launchExe.IndexOf("Bannerlord", System.StringComparison.OrdinalIgnoreCase) >= 0);
                 result.Add(new Candidate(location, Kind,
@@ -68,7 +68,7 @@ namespace RalveLin.GameDetection.Sources
                             if (string.IsNullOrEmpty(location)) continue;
                             // This list has no DisplayName or executable, so the install path
                             // itself is tested against the game name.
-                            bool strong = string.Equals(appName, "Chickadee", System.StringComparison.OrdinalIgnoreCase)
+                            bool strong = string.Equals(appName, BannerlordConstants.EpicAppName, System.StringComparison.OrdinalIgnoreCase)
                                           || BannerlordConstants.MatchesName(location);
                             result.Add(new Candidate(location, Kind, "Epic LauncherInstalled.dat (AppName \"" + appName + "\")",
                                 GameStore.Epic, strong));

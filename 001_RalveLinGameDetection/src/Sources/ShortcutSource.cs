@@ -127,11 +127,11 @@ namespace RalveLin.GameDetection.Sources
             // marker text, or when the unescaped link plus the shortcut's file name matches the
             // game name.
             if (string.IsNullOrEmpty(link)) return GameStore.Unknown;
-            if (link.StartsWith("steam://", StringComparison.OrdinalIgnoreCase) && ContainsId(link, "261550"))
+            if (link.StartsWith("steam://", StringComparison.OrdinalIgnoreCase) && ContainsId(link, BannerlordConstants.SteamAppId))
                 return GameStore.Steam;
             if (link.StartsWith("com.epicgames.launcher://", StringComparison.OrdinalIgnoreCase))
             {
-                if (link.IndexOf("Chickadee", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                if (link.IndexOf(BannerlordConstants.EpicAppName, StringComparison.OrdinalIgnoreCase) >= 0 ||
                     BannerlordConstants.MatchesName(Uri.UnescapeDataString(link) + " " + shortcutName))
                     return GameStore.Epic;
             }
@@ -150,7 +150,7 @@ namespace RalveLin.GameDetection.Sources
                 return GameStore.Unknown;
 
             if (string.Equals(targetFileName, "steam.exe", StringComparison.OrdinalIgnoreCase) &&
-                ContainsId(arguments, "261550"))
+                ContainsId(arguments, BannerlordConstants.SteamAppId))
                 return GameStore.Steam;
 
             if (targetFileName.StartsWith("EpicGamesLauncher", StringComparison.OrdinalIgnoreCase))

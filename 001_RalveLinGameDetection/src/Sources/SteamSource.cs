@@ -98,14 +98,14 @@ namespace RalveLin.GameDetection.Sources
                     try { installdir = Vdf.Parse(ctx.Fs.ReadAllText(manifest))["AppState"]?.GetString("installdir"); } catch { }
                     // A manifest counts as proof even when its installdir is missing, so the
                     // candidate is strong.
-                    var folder = PathUtil.Combine(steamapps, "common", string.IsNullOrEmpty(installdir) ? "Mount & Blade II Bannerlord" : installdir);
+                    var folder = PathUtil.Combine(steamapps, "common", string.IsNullOrEmpty(installdir) ? BannerlordConstants.SteamDefaultInstallDir : installdir);
                     result.Add(new Candidate(folder, Kind,
                         lib.Value + " -> library " + lib.Key + " -> appmanifest_261550.acf installdir \"" + installdir + "\"",
                         GameStore.Steam, true));
                     continue;
                 }
                 // No manifest: Steam's well-known default folder is an observation, not truth.
-                var def = PathUtil.Combine(steamapps, "common", "Mount & Blade II Bannerlord");
+                var def = PathUtil.Combine(steamapps, "common", BannerlordConstants.SteamDefaultInstallDir);
                 if (ctx.Fs.DirectoryExists(def))
                     result.Add(new Candidate(def, Kind,
                         lib.Value + " -> library " + lib.Key + " -> default folder (no appmanifest_261550.acf)",
@@ -147,7 +147,7 @@ namespace RalveLin.GameDetection.Sources
                 list.Add(path);
                 var apps = entry.Value["apps"];
                 // Only the presence of app 261550 in "apps" is checked; its value is not used.
-                if (apps != null && apps["261550"] != null)
+                if (apps != null && apps[BannerlordConstants.SteamAppId] != null)
                     librariesListingBannerlord.Add(path);
             }
             return list;

@@ -61,7 +61,7 @@ namespace RalveLin.GameDetection.Sources
                     var store = GameStore.Unknown;
                     // The store is inferred only from the subkey name: either an exact Steam key,
                     // or a prefix matching one of the GOG ids.
-                    if (sub.Equals("Steam App 261550",
+                    if (sub.Equals(BannerlordConstants.SteamUninstallKey,
                                    StringComparison.OrdinalIgnoreCase)) store = GameStore.Steam;
                     else if (BannerlordConstants.GogIds.Any(g => sub.StartsWith(g, StringComparison.OrdinalIgnoreCase)))
                         store = GameStore.Gog;

@@ -59,7 +59,7 @@ namespace RalveLin.GameDetection.Sources
                          @"Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\Repository\Packages"))
             {
                 // The package family name identifies the game.
-                if (!family.StartsWith("TaleWorldsEntertainment.MountBladeIIBannerlord", System.StringComparison.OrdinalIgnoreCase)
+                if (!family.StartsWith(BannerlordConstants.XboxPackageName, System.StringComparison.OrdinalIgnoreCase)
                     && !BannerlordConstants.MatchesName(family))
                     continue;
                 // The package family name prefix is the only check; a PackageRootFolder that no

@@ -35,7 +35,7 @@ namespace RalveLin.GameDetection.Windows
                         string error = null;
                         // Limited query access is the smallest right QueryFullProcessImageNameW
                         // needs and is granted for more processes than full query access.
-                        var handle = NativeMethods.OpenProcess(0x1000 /* PROCESS_QUERY_LIMITED_INFORMATION */, false, p.Id);
+                        var handle = NativeMethods.OpenProcess(NativeMethods.PROCESS_QUERY_LIMITED_INFORMATION, false, p.Id);
                         if (handle == IntPtr.Zero)
                         {
                             error = "cannot open process " + p.Id + " (access denied?)";
