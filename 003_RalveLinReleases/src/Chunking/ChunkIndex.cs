@@ -50,10 +50,10 @@ namespace RalveLin.Releases.Chunking
         {
             var chunks = new JsonArray();
             foreach (var c in Chunks)
-                chunks.Add(new JsonArray { (JsonNode)c.Sha256, (JsonNode)c.Size, (JsonNode)c.ObjectSize, (JsonNode)c.Ext });
+                chunks.Add(new JsonArray { c.Sha256, c.Size, c.ObjectSize, c.Ext });
             var obj = new JsonObject
             {
-                ["schema"] = (long)CurrentSchema,
+                ["schema"] = CurrentSchema,
                 ["chunker"] = Chunker,
                 ["sha256"] = Sha256,
                 ["size"] = Size,

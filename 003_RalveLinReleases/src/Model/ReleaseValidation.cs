@@ -50,8 +50,8 @@ public static class ManifestValidator
         var result = new ValidationResult();
 
         // Parse already rejects other schemas; this covers manifests built in code.
-        if (m.Schema != 1)
-            result.Errors.Add("schema must be " + 1);
+        if (m.Schema != ReleaseManifest.CurrentSchema)
+            result.Errors.Add("schema must be " + ReleaseManifest.CurrentSchema);
 
         if (m.ReleaseId == null || !ReleaseIdPattern.IsMatch(m.ReleaseId))
             result.Errors.Add($"releaseId '{m.ReleaseId}' does not match yyyyMMdd-HHmmss-<8 hex>");

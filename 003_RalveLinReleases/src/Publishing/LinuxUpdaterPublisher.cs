@@ -123,7 +123,7 @@ namespace RalveLin.Releases.Publishing
             {
                 // A .sha256 beside the archive must match it; a copy that
                 // no longer does is not what was built.
-                (string, string) alongside;
+                (string Sha256, string FileName) alongside;
                 try
                 {
                     alongside = Sha256SumFile.Parse(File.ReadAllText(sha256File));
@@ -133,7 +133,7 @@ namespace RalveLin.Releases.Publishing
                     throw new InvalidDataException(Path.GetFileName(sha256File) + ": " + e.Message);
                 }
                 // Compared only with the hash; the file name in the .sha256 is not checked.
-                if (alongside.Item1 != sha)
+                if (alongside.Sha256 != sha)
                 {
                     throw new InvalidDataException(
                         Path.GetFileName(req.ArchivePath) + " does not match the " + Path.GetFileName(sha256File)

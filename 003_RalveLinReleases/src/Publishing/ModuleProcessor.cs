@@ -100,7 +100,7 @@ namespace RalveLin.Releases.Publishing
                 var f = files[i];
                 // At 16 MiB (16,777,216 bytes) and over, the file is chunked; a file of 16,777,215
                 // bytes is stored whole.
-                entries[i] = f.Size >= 16L * 1024 * 1024
+                entries[i] = f.Size >= FastCdc.ChunkThreshold
                     ? ProcessChunked(f, store, mode, objects,
                         threads, n => { Interlocked.Add(ref done, n); Report(f.Path, false); })
                     : ProcessWhole(f, store, mode, objects, n => Interlocked.Add(ref done, n));
@@ -191,10 +191,9 @@ namespace RalveLin.Releases.Publishing
                                 // plan is made, is filled in right away; nothing of it is copied.
                                 // Other bodies are copied and handed to a task, so encoding of
                                 // distinct bodies proceeds in parallel and reading overlaps with that work.
-                                StoredObject hit;
                                 // PlanFast never encodes, so there is nothing to run in parallel and
                                 // no copy is needed.
-                                if (mode == ProcessMode.PlanFast || store.TryGetExisting(sha, out hit))
+                                if (mode == ProcessMode.PlanFast || store.TryGetExisting(sha, out _))
                                 {
                                     Fill(row, Resolve(sha, chunk, store, mode), objects, ref estimated);
                                 }
@@ -291,9 +290,8 @@ namespace RalveLin.Releases.Publishing
                     var encoded = TransportCodecs.EncodeBest(data);
                     return new StoredObject { Sha256 = sha, Ext = encoded.Extension, ObjectSize = encoded.Bytes.Length };
                 default:
-                    var copy = data;
                     // Place may skip the encoder when another caller already placed this digest.
-                    return store.Place(sha, () => TransportCodecs.EncodeBest(copy));
+                    return store.Place(sha, () => TransportCodecs.EncodeBest(data));
             }
         }
 

@@ -49,7 +49,7 @@ public sealed class PendingReview
             ["notes"] = Manifest == null ? null : NotesJson(Manifest),
             ["modules"] = new JsonArray(Modules.Select(m =>
             {
-                return (JsonNode)new JsonObject
+                return new JsonObject
                 {
                     ["id"] = m.Id,
                     ["folder"] = m.Folder,
@@ -288,7 +288,7 @@ public sealed class AttachResult
 public static class ReleaseSignatureAttacher
 {
     public static AttachResult Attach(string releasesRoot, string releaseId, byte[] sigBytes,
-                                      IList<RalveLin.Releases.Signing.TrustedKey> trusted, int threads = 4,
+                                      IList<TrustedKey> trusted, int threads = 4,
                                       bool force = false, IProgress<string> log = null)
     {
         // The id is matched against the pattern before it is joined into a path, so it cannot

@@ -119,7 +119,7 @@ namespace RalveLin.Releases.Publishing
         {
             // Lists are cut at maxListed entries, while the *Count fields stay exact.
             Func<IEnumerable<FileChange>, JsonArray> list = items => new JsonArray(
-                items.Take(maxListed).Select(c => (JsonNode)new JsonObject
+                items.Take(maxListed).Select(c => new JsonObject
                     { ["path"] = c.Path, ["oldSize"] = c.OldSize, ["newSize"] = c.NewSize }));
             return new JsonObject
             {
@@ -129,7 +129,7 @@ namespace RalveLin.Releases.Publishing
                 ["updateDownloadBytes"] = UpdateDownloadBytes,
                 ["newObjects"] = NewObjects,
                 ["estimated"] = Estimated,
-                ["modules"] = new JsonArray(Modules.Select(m => (JsonNode)new JsonObject
+                ["modules"] = new JsonArray(Modules.Select(m => new JsonObject
                 {
                     ["id"] = m.Id, ["folder"] = m.Folder, ["status"] = m.Status,
                     ["oldVersion"] = m.OldVersion, ["newVersion"] = m.NewVersion,

@@ -72,8 +72,8 @@ namespace RalveLin.Releases.Publishing
                     if (!x.f.Chunked)
                     {
                         referenced.TryAdd(x.f.Object, 0);
-                        long physicalO = CheckObject(rel, x.f.Object, x.f.Size, x.f.ObjectSize);
-                        Interlocked.Increment(ref objects); Interlocked.Add(ref decoded, x.f.Size); Interlocked.Add(ref stored, physicalO);
+                        long physical = CheckObject(rel, x.f.Object, x.f.Size, x.f.ObjectSize);
+                        Interlocked.Increment(ref objects); Interlocked.Add(ref decoded, x.f.Size); Interlocked.Add(ref stored, physical);
                         return;
                     }
                     referenced.TryAdd(x.f.ChunkIndex, 0);
@@ -93,14 +93,14 @@ namespace RalveLin.Releases.Publishing
                         foreach (ChunkRef c in ci.Chunks)
                         {
                             referenced.TryAdd(c.Object, 0);
-                            byte[] stored2 = File.ReadAllBytes(rel.ObjectPath(c.Object));
+                            byte[] chunkBytes = File.ReadAllBytes(rel.ObjectPath(c.Object));
                             // The stored length is checked before decoding, so a truncated or
                             // padded chunk is reported by size rather than as a decode failure.
-                            if (stored2.Length != c.ObjectSize) throw new InvalidDataException("chunk " + c.Object + " is " + stored2.Length + " bytes, index says " + c.ObjectSize);
-                            byte[] plain = ObjectIO.Decode(stored2, c.Ext, c.Size);
+                            if (chunkBytes.Length != c.ObjectSize) throw new InvalidDataException("chunk " + c.Object + " is " + chunkBytes.Length + " bytes, index says " + c.ObjectSize);
+                            byte[] plain = ObjectIO.Decode(chunkBytes, c.Ext, c.Size);
                             if (Sha256Util.Of(plain) != c.Sha256) throw new InvalidDataException("chunk " + c.Object + " content does not match its name");
                             sha.TransformBlock(plain, 0, plain.Length, null, 0);
-                            Interlocked.Increment(ref objects); Interlocked.Add(ref stored, stored2.Length);
+                            Interlocked.Increment(ref objects); Interlocked.Add(ref stored, chunkBytes.Length);
                         }
                         // The chunk digests above are of each piece alone; only this running hash
                         // over the decoded chunks in index order proves the pieces make up the

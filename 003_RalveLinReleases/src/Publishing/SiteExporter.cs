@@ -187,7 +187,7 @@ namespace RalveLin.Releases.Publishing
                 // from the first entry of the parsed signature, and verified comes out false
                 // without a warning.
                 var check = trusted.Count > 0 ? ManifestSignature.Verify(rel.ManifestBytes, rel.SignatureBytes, trusted) : null;
-                string keyId = check?.KeyId ?? ManifestSignature.Parse(rel.SignatureBytes).Select(s => s.Item2).FirstOrDefault();
+                string keyId = check?.KeyId ?? ManifestSignature.Parse(rel.SignatureBytes).Select(s => s.KeyId).FirstOrDefault();
                 if (check != null && !check.Valid) warnings?.Add("current release signature: " + check.Message);
                 sig = new JsonObject
                 {
@@ -210,7 +210,7 @@ namespace RalveLin.Releases.Publishing
                 ["signature"] = sig,
                 ["size"] = m.TotalSize,
                 ["download"] = rel.CollectObjects(null).Values.Sum(o => o.ObjectSize),
-                ["modules"] = new JsonArray(m.Modules.Select(mod => (JsonNode)new JsonObject
+                ["modules"] = new JsonArray(m.Modules.Select(mod => new JsonObject
                 {
                     ["id"] = mod.Id,
                     ["name"] = mod.Name,
@@ -255,13 +255,13 @@ namespace RalveLin.Releases.Publishing
                     ["scannedAt"] = defender["scannedAt"]?.AsString(),
                     ["engineVersion"] = engine?["engineVersion"]?.AsString(),
                     ["signatureVersion"] = engine?["signatureVersion"]?.AsString(),
-                    ["modules"] = new JsonArray(((defender["modules"] as JsonArray) ?? new JsonArray()).OfType<JsonObject>().Select(m => (JsonNode)new JsonObject
+                    ["modules"] = new JsonArray(((defender["modules"] as JsonArray) ?? new JsonArray()).OfType<JsonObject>().Select(m => new JsonObject
                     {
                         ["folder"] = m["folder"]?.AsString(),
                         ["version"] = m["version"]?.AsString(),
                         ["files"] = m["files"]?.AsLong() ?? 0L,
                         ["result"] = m["result"]?.AsString(),
-                        ["threats"] = new JsonArray(((m["threats"] as JsonArray) ?? new JsonArray()).Select(x => (JsonNode)new JsonString(x.AsString() ?? "?"))),
+                        ["threats"] = new JsonArray(((m["threats"] as JsonArray) ?? new JsonArray()).Select(x => new JsonString(x.AsString() ?? "?"))),
                     })),
                     ["updater"] = updater != null ? (JsonNode)new JsonObject { ["file"] = updater["file"]?.AsString(), ["result"] = updater["result"]?.AsString() } : JsonNull.Instance,
                 };
@@ -282,7 +282,7 @@ namespace RalveLin.Releases.Publishing
                     ["pending"] = vt.Count - done.Count,
                     ["detections"] = detections,
                     ["suspicious"] = suspicious,
-                    ["reports"] = new JsonArray(done.Select(e => (JsonNode)new JsonObject
+                    ["reports"] = new JsonArray(done.Select(e => new JsonObject
                     {
                         ["sha256"] = e["sha256"]?.AsString(),
                         ["url"] = e["url"]?.AsString(),
@@ -304,7 +304,7 @@ namespace RalveLin.Releases.Publishing
                     ["files"] = done.Count,
                     ["pending"] = ha.Count - done.Count,
                     ["verdicts"] = verdicts,
-                    ["reports"] = new JsonArray(done.Select(e => (JsonNode)new JsonObject { ["sha256"] = e["sha256"]?.AsString(), ["url"] = e["url"]?.AsString(), ["verdict"] = e["verdict"]?.AsString() })),
+                    ["reports"] = new JsonArray(done.Select(e => new JsonObject { ["sha256"] = e["sha256"]?.AsString(), ["url"] = e["url"]?.AsString(), ["verdict"] = e["verdict"]?.AsString() })),
                 };
             }
 

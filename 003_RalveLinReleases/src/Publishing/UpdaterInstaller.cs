@@ -59,7 +59,7 @@ public static class UpdaterInstaller
 
     /// Installs a signed latest.json / latest-&lt;channel&gt;.json with its versioned installer exe.
     public static UpdaterApplyResult Apply(string srcLatestFile, string updaterDir,
-                                           IList<RalveLin.Releases.Signing.TrustedKey> trusted, bool force = false)
+                                           IList<TrustedKey> trusted, bool force = false)
     {
         var srcName = Path.GetFileName(srcLatestFile);
         if (!LatestName.IsMatch(srcName))
@@ -86,7 +86,7 @@ public static class UpdaterInstaller
     /// has no channels: only latest.json is accepted, and the archive is inspected before
     /// it goes live.
     public static UpdaterApplyResult ApplyLinux(string srcLatestFile, string linuxDir,
-                                                IList<RalveLin.Releases.Signing.TrustedKey> trusted,
+                                                IList<TrustedKey> trusted,
                                                 bool force = false)
     {
         var srcName = Path.GetFileName(srcLatestFile);
@@ -115,9 +115,9 @@ public static class UpdaterInstaller
     /// when the manifest's one is wrong, <paramref name="payloadCheck"/> an extra inspection
     /// of the bytes before they go live.
     static UpdaterApplyResult Install(string srcLatestFile, string updaterDir,
-                                      IList<RalveLin.Releases.Signing.TrustedKey> trusted, bool force,
-                                      Func<string, string> payloadName, Func<RalveLin.Releases.Model.UpdaterLatest, string> urlProblem,
-                                      Action<byte[], RalveLin.Releases.Model.UpdaterLatest> payloadCheck)
+                                      IList<TrustedKey> trusted, bool force,
+                                      Func<string, string> payloadName, Func<UpdaterLatest, string> urlProblem,
+                                      Action<byte[], UpdaterLatest> payloadCheck)
     {
         var srcName = Path.GetFileName(srcLatestFile);
         // Every check below runs before the first write, so a refused release leaves updaterDir
@@ -128,10 +128,10 @@ public static class UpdaterInstaller
         var sigPath = srcLatestFile + ".sig";
         if (!File.Exists(sigPath))
             throw new InvalidOperationException(srcName + " has no " + srcName + ".sig: an unsigned updater release is never installed");
-        var check = RalveLin.Releases.Signing.ManifestSignature.Verify(latestBytes, File.ReadAllBytes(sigPath), trusted);
+        var check = ManifestSignature.Verify(latestBytes, File.ReadAllBytes(sigPath), trusted);
         if (!check.Valid)
             throw new InvalidOperationException(srcName + ": the signature does not verify with the server's public key (" + check.Message + ")");
-        var latest = RalveLin.Releases.Model.UpdaterLatest.Parse(latestBytes);
+        var latest = UpdaterLatest.Parse(latestBytes);
         var valid = latest.Validate();
         if (!valid.IsValid) throw new InvalidDataException(srcName + " is invalid: " + string.Join("; ", valid.Errors));
         var wrong = urlProblem(latest);
@@ -142,7 +142,7 @@ public static class UpdaterInstaller
         var payloadBytes = File.ReadAllBytes(payloadSrc);
         // The signature covers the SHA-256 of this exact file: never put a payload on the
         // server that the signed manifest does not describe.
-        if (payloadBytes.LongLength != latest.Size || RalveLin.Releases.Hashing.Sha256Util.Of(payloadBytes) != latest.Sha256)
+        if (payloadBytes.LongLength != latest.Size || Sha256Util.Of(payloadBytes) != latest.Sha256)
             throw new InvalidDataException(payloadFile + " does not match the signed " + srcName + " (size or SHA-256)");
         if (payloadCheck != null)
         {
@@ -161,15 +161,15 @@ public static class UpdaterInstaller
             // This short-circuit needs both identical bytes and a live signature that still
             // verifies; otherwise the downgrade checks below run as usual.
             if (liveBytes.SequenceEqual(latestBytes) && File.Exists(result.LatestFile + ".sig")
-                && RalveLin.Releases.Signing.ManifestSignature.Verify(liveBytes, File.ReadAllBytes(result.LatestFile + ".sig"), trusted).Valid)
+                && ManifestSignature.Verify(liveBytes, File.ReadAllBytes(result.LatestFile + ".sig"), trusted).Valid)
             {
                 result.AlreadyLive = true;
                 result.PreviousVersion = latest.Version;
                 return result;
             }
-            RalveLin.Releases.Model.UpdaterLatest live = null;
-            try { live = RalveLin.Releases.Model.UpdaterLatest.Parse(liveBytes); }
-            catch (Exception e) when (e is FormatException || e is RalveLin.Releases.Model.ManifestFormatException) { /* the old file is not parseable: replace it */ }
+            UpdaterLatest live = null;
+            try { live = UpdaterLatest.Parse(liveBytes); }
+            catch (Exception e) when (e is FormatException || e is ManifestFormatException) { /* the old file is not parseable: replace it */ }
             result.PreviousVersion = live == null ? null : live.Version;
             // A live file that cannot be parsed counts as older, so it is replaced without force.
             var vsLive = live == null ? 1 : CompareVersions(latest.Version, live.Version);
@@ -183,16 +183,16 @@ public static class UpdaterInstaller
         var payloadDst = Path.Combine(updaterDir, payloadFile);
         // This refusal is skipped with force, and then the write below overwrites the differing
         // payload.
-        if (File.Exists(payloadDst) && RalveLin.Releases.Hashing.Sha256Util.OfFile(payloadDst, null) != latest.Sha256 && !force)
+        if (File.Exists(payloadDst) && Sha256Util.OfFile(payloadDst, null) != latest.Sha256 && !force)
             throw new InvalidOperationException(payloadFile + " is already on the server with other bytes: bump the version (or --force)");
 
         Directory.CreateDirectory(updaterDir);
-        if (!File.Exists(payloadDst) || RalveLin.Releases.Hashing.Sha256Util.OfFile(payloadDst, null) != latest.Sha256)
+        if (!File.Exists(payloadDst) || Sha256Util.OfFile(payloadDst, null) != latest.Sha256)
             AtomicFile.Write(payloadDst, payloadBytes);
         // The .sha256 file and the signature are rewritten every time, so they match the installed
         // latest.json even after a forced overwrite.
         AtomicFile.Write(payloadDst + ".sha256", System.Text.Encoding.ASCII.GetBytes(
-            RalveLin.Releases.Model.Sha256SumFile.Format(latest.Sha256, payloadFile)));
+            Sha256SumFile.Format(latest.Sha256, payloadFile)));
         AtomicFile.Write(result.LatestFile + ".sig", File.ReadAllBytes(sigPath));
         // latest.json goes live LAST, only after everything it points at exists: it is the
         // file that turns the new version on.

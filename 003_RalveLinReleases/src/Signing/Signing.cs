@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
@@ -328,7 +329,7 @@ namespace RalveLin.Releases.Signing
         }
 
         /// <summary>Returns (alg, keyId, rawSig) for every entry; throws FormatException on a malformed document.</summary>
-        public static IReadOnlyList<(string, string, byte[])> Parse(byte[] sigFile)
+        public static IReadOnlyList<(string Alg, string KeyId, byte[] Sig)> Parse(byte[] sigFile)
         {
             var root = JsonParser.Parse(sigFile) as JsonObject;
             if (root == null) throw new FormatException("signature file is not a JSON object");
@@ -338,7 +339,7 @@ namespace RalveLin.Releases.Signing
                 throw new FormatException("signature file: unsupported schema");
             var arr = root["signatures"] as JsonArray;
             if (arr == null) throw new FormatException("signature file: no signatures array");
-            var list = new List<(string, string, byte[])>();
+            var list = new List<(string Alg, string KeyId, byte[] Sig)>();
             foreach (JsonNode n in arr)
             {
                 var o = n as JsonObject;
@@ -359,32 +360,30 @@ namespace RalveLin.Releases.Signing
         /// </summary>
         public static SignatureCheck Verify(byte[] manifestBytes, byte[] sigFile, IEnumerable<TrustedKey> trusted)
         {
-            List<TrustedKey> keys = trusted == null ? null : System.Linq.Enumerable.ToList(trusted);
-            if (keys == null) keys = new List<TrustedKey>();
-            var list = keys;
+            List<TrustedKey> list = trusted == null ? new List<TrustedKey>() : trusted.ToList();
             // With no trusted keys nothing can be verified, so the result is invalid before the
             // file is even parsed.
             if (list.Count == 0) return new SignatureCheck { Valid = false, Message = "no trusted public key configured" };
-            IReadOnlyList<(string, string, byte[])> entries;
+            IReadOnlyList<(string Alg, string KeyId, byte[] Sig)> entries;
             try { entries = Parse(sigFile); }
             catch (Exception ex) when (ex is FormatException || ex is JsonParseException)
             {
                 return new SignatureCheck { Valid = false, Message = "signature file unreadable: " + ex.Message };
             }
             var unknown = new List<string>();
-            foreach ((string, string, byte[]) e in entries)
+            foreach (var e in entries)
             {
-                if (e.Item1 != Algorithm) continue;                       // other algorithms: not verifiable here
-                TrustedKey key = System.Linq.Enumerable.FirstOrDefault(list,
-                    k => string.Equals(k.KeyId, e.Item2, StringComparison.OrdinalIgnoreCase));
+                if (e.Alg != Algorithm) continue;                       // other algorithms: not verifiable here
+                TrustedKey key = list.FirstOrDefault(
+                    k => string.Equals(k.KeyId, e.KeyId, StringComparison.OrdinalIgnoreCase));
                 // Unknown key ids are collected only for the message; the search continues with
                 // the next entry.
-                if (key == null) { unknown.Add(e.Item2); continue; }
+                if (key == null) { unknown.Add(e.KeyId); continue; }
                 using (ECDsa ek = EcKeys.ImportSpki(key.Spki))
                 {
                     // ES256 signatures here are raw r||s, 32 bytes each, totaling 64; any other
                     // length counts as a mismatch.
-                    if (e.Item3.Length == 64 && ek.VerifyData(manifestBytes, e.Item3, HashAlgorithmName.SHA256))
+                    if (e.Sig.Length == 64 && ek.VerifyData(manifestBytes, e.Sig, HashAlgorithmName.SHA256))
                         return new SignatureCheck { Valid = true, KeyId = key.KeyId,
                             Message = "signed by trusted key " + key.Label + " (" + key.Fingerprint + ")" };
                     // The first entry from a trusted key decides the result; a bad signature there
@@ -397,7 +396,7 @@ namespace RalveLin.Releases.Signing
             {
                 Valid = false,
                 Message = unknown.Count > 0
-                    ? "manifest signed only by unknown key(s) " + string.Join(", ", System.Linq.Enumerable.Select(unknown, k => k.Length > 16 ? k.Substring(0, 16) : k))
+                    ? "manifest signed only by unknown key(s) " + string.Join(", ", unknown.Select(k => k.Length > 16 ? k.Substring(0, 16) : k))
                       + "; update the utility if the team rotated its key"
                     : "no ES256 signature found",
             };

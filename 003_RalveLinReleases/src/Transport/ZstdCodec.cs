@@ -190,17 +190,17 @@ public static class ZstdFrame
             int windowLog = 10 + exponent;
             // An exponent of 18 or more already exceeds the cap, whatever the mantissa, so it is
             // refused before the shift.
-            if (windowLog > 27)
+            if (windowLog > ZstdCodec.MaxWindowLog)
             {
-                throw Bad("window log " + windowLog + " exceeds " + 27);
+                throw Bad("window log " + windowLog + " exceeds " + ZstdCodec.MaxWindowLog);
             }
             long windowBase = 1L << windowLog;
             window = windowBase + (windowBase / 8) * mantissa;
             // With log 27 any nonzero mantissa goes past 2^27; for example mantissa 1 gives 2^27 +
             // 2^24.
-            if (window > (1L << 27))
+            if (window > (1L << ZstdCodec.MaxWindowLog))
             {
-                throw Bad("window " + window + " exceeds 2^" + 27);
+                throw Bad("window " + window + " exceeds 2^" + ZstdCodec.MaxWindowLog);
             }
         }
 
@@ -233,11 +233,9 @@ public static class ZstdFrame
             throw Bad("truncated header");
         }
         ulong contentSize = 0;
+        for (int i = 0; i < fcsBytes; i++)
         {
-            for (int i = 0; i < fcsBytes; i++)
-            {
-                contentSize |= (ulong)b[pos + i] << (8 * i);
-            }
+            contentSize |= (ulong)b[pos + i] << (8 * i);
         }
         if (fcsBytes == 2)
         {
@@ -254,10 +252,10 @@ public static class ZstdFrame
             // A single-segment frame has no window descriptor; its window is the content size, so
             // the same 2^27 cap applies to it.
             window = (long)contentSize;
-            if (window > (1L << 27))
+            if (window > (1L << ZstdCodec.MaxWindowLog))
             {
                 throw Bad(
-                    "single-segment window " + window + " exceeds 2^" + 27);
+                    "single-segment window " + window + " exceeds 2^" + ZstdCodec.MaxWindowLog);
             }
         }
 

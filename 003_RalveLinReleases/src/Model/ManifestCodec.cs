@@ -24,7 +24,7 @@ public sealed class ManifestFormatException : FormatException
 
 /// <summary>
 /// Writes and reads manifest.json. The file is the signed thing, so its bytes are
-/// canonical (JsonCanonical: sorted keys, compact, UTF-8 without BOM) and its shape is
+/// canonical (JsonNode.ToCanonicalBytes: sorted keys, compact, UTF-8 without BOM) and its shape is
 /// CONTRACTS §8's: a key this build does not model is carried through instead of being
 /// dropped - a newer publisher's manifest re-serialises with its extra fields intact.
 /// </summary>
@@ -86,7 +86,7 @@ public static class ManifestCodec
             // yields the same canonical bytes as a manifest that never had them.
             if (d.Version != null) o["version"] = d.Version;
             if (d.Optional) o["optional"] = true;
-            return (JsonNode)Carry(o, d.Extra);
+            return Carry(o, d.Extra);
         }));
         j["workshopItem"] = mod.WorkshopItem;
         j["files"] = new JsonArray(mod.Files.Select(f =>
@@ -105,10 +105,10 @@ public static class ManifestCodec
             }
             else
                 o["object"] = f.Object;
-            return (JsonNode)Carry(o, f.Extra);
+            return Carry(o, f.Extra);
         }));
         j["scenes"] = new JsonArray(mod.Scenes.Select(s =>
-            (JsonNode)Carry(new JsonObject { ["name"] = s.Name, ["uniqueToken"] = s.UniqueToken, ["revision"] = s.Revision }, s.Extra)));
+            Carry(new JsonObject { ["name"] = s.Name, ["uniqueToken"] = s.UniqueToken, ["revision"] = s.Revision }, s.Extra)));
         return j;
     }
 
@@ -125,7 +125,7 @@ public static class ManifestCodec
         m.PublishedAt = Str(o, "publishedAt", "manifest");
         m.PublishedBy = Str(o, "publishedBy", "manifest");
         // Checked after the string fields are read, so a wrong type in those still surfaces first.
-        if (m.Schema != 1)
+        if (m.Schema != ReleaseManifest.CurrentSchema)
             throw new ManifestFormatException($"manifest.schema {m.Schema} is not supported (this build reads schema 1)");
 
         var notes = Obj(o, "notes", "manifest");
