@@ -359,11 +359,11 @@ namespace Ralvelin.Updater.Core
 
         public async Task<string> InstallAsync(InstallPlan plan, IProgress<EngineProgress> progress = null, CancellationToken ct = default)
         {
-            string backupSession;
+            string backupFolder;
             try
             {
                 // Returns the backup folder path for the applied plan.
-                backupSession = await Engine.ApplyAsync(plan, State, progress, ct).ConfigureAwait(false);
+                backupFolder = await Engine.ApplyAsync(plan, State, progress, ct).ConfigureAwait(false);
             }
             catch (InstallException ex) when (ex.CanReplan && !ct.IsCancellationRequested && Game != null)
             {
@@ -386,7 +386,7 @@ namespace Ralvelin.Updater.Core
                 }
                 fresh.SignatureStatus = plan.SignatureStatus;
                 Hashes.Save();
-                backupSession = await Engine.ApplyAsync(fresh, State, progress, ct).ConfigureAwait(false);
+                backupFolder = await Engine.ApplyAsync(fresh, State, progress, ct).ConfigureAwait(false);
                 plan = fresh;
             }
 
@@ -396,7 +396,7 @@ namespace Ralvelin.Updater.Core
             // of it is refused again.
             if (State.AllowRollbackTo == plan.Manifest.ReleaseId) State.AllowRollbackTo = null;
             SaveState();
-            return backupSession;
+            return backupFolder;
         }
 
         /// <summary>
@@ -435,10 +435,10 @@ namespace Ralvelin.Updater.Core
                 var fetched = await FetchManifestAsync(id, ct).ConfigureAwait(false);
                 installed = fetched.Manifest; installedBytes = fetched.Bytes;
             }
-            var before = await Engine.VerifyAsync(Planner, installed, installedBytes, Game, State.InstalledReleaseId, status, ct).ConfigureAwait(false);
-            before.RepairPlan.SignatureStatus = "Repair of the installed release";
-            Engine.Preflight(before.RepairPlan);
-            return before;
+            var report = await Engine.VerifyAsync(Planner, installed, installedBytes, Game, State.InstalledReleaseId, status, ct).ConfigureAwait(false);
+            report.RepairPlan.SignatureStatus = "Repair of the installed release";
+            Engine.Preflight(report.RepairPlan);
+            return report;
         }
 
         /// <summary>Everything a developer or the team needs, already masked.</summary>

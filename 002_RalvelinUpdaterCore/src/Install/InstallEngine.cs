@@ -443,7 +443,7 @@ namespace Ralvelin.Updater.Core.Install
             progress?.Report(new EngineProgress { Phase = EnginePhase.Finishing, Message = "Saving a backup of the replaced files…", Done = 1, Total = 1 });
             foreach (var j in journals)
             {
-                j.State = "committed";
+                j.State = SwapJournal.Committed;
                 // Once every module's swap has succeeded, each journal is stamped "committed"
                 // before its old files are moved to the backup. A crash after this point makes
                 // RecoverInterrupted call FinishCommit instead of Rollback.
@@ -624,15 +624,15 @@ namespace Ralvelin.Updater.Core.Install
                     {
                         // Any local source of reused parts that changed since the check
                         // switches this file to a download.
-                        var grown = a.Chunks.Where(x => x.Item2 != null)
+                        var changedSources = a.Chunks.Where(x => x.Item2 != null)
                             .Select(x => x.Item2.FullPath)
                             .Distinct(OsPath.Comparer)
                             .Where(p => ChunkSourceProblem(plan, p,
                                 a.Chunks.Where(x => x.Item2 != null && string.Equals(x.Item2.FullPath, p, OsPath.Comparison))
                                         .Max(x => x.Item2.Offset + x.Item2.Size)) != null)
                             .ToList();
-                        if (grown.Count > 0)
-                            violation = "reused parts come from a file that changed: " + string.Join(", ", grown);
+                        if (changedSources.Count > 0)
+                            violation = "reused parts come from a file that changed: " + string.Join(", ", changedSources);
                     }
                     if (violation == null) continue;
 
@@ -1008,7 +1008,7 @@ namespace Ralvelin.Updater.Core.Install
                 }
 
                 found++;
-                if (j.State == "committed")
+                if (j.State == SwapJournal.Committed)
                 {
                     _log?.Write(LogLevel.Info, "Finishing an interrupted update in " + dir);
                     FinishCommit(j);

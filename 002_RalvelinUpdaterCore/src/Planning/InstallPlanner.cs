@@ -129,13 +129,13 @@ namespace Ralvelin.Updater.Core.Planning
                 // manifest's own file and are removed further down.
                 if (!ReferenceEquals(PathComparer, StringComparer.OrdinalIgnoreCase) && check.Extra.Count > 0)
                 {
-                    // Despite the name, this set ignores case; a path is a shadow when it is in
-                    // this set but not in the set built with PathComparer.
-                    var declaredExact = new HashSet<string>(m.Files.Select(f => f.Path), StringComparer.OrdinalIgnoreCase);
+                    // A path is a shadow when it is in the set that ignores case but not in the
+                    // set built with PathComparer.
+                    var declaredAnyCase = new HashSet<string>(m.Files.Select(f => f.Path), StringComparer.OrdinalIgnoreCase);
                     var declaredActual = new HashSet<string>(m.Files.Select(f => f.Path), PathComparer);
                     foreach (var extra in check.Extra)
                     {
-                        if (declaredExact.Contains(extra) && !declaredActual.Contains(extra))
+                        if (declaredAnyCase.Contains(extra) && !declaredActual.Contains(extra))
                         {
                             shadows.Add((m.Folder, extra));
                         }
@@ -177,12 +177,12 @@ namespace Ralvelin.Updater.Core.Planning
                         // chunk list is used only when the file already has the expected hash.
                         var idx = _hashes.ChunkIndexFor(haveSha)
                             ?? (haveSha == f.Expected.Sha256 ? f.Expected.ChunkIndex : null);
-                        ChunkIndex? old2 = idx != null && _store.Has(idx) ? TryParseIndex(idx, ct) : null;
+                        ChunkIndex? storedIndex = idx != null && _store.Has(idx) ? TryParseIndex(idx, ct) : null;
                         // A stored chunk list is trusted only if it describes the bytes actually
                         // on disk; otherwise its chunk offsets would point at the wrong data.
-                        if (old2 != null && old2.Sha256 == haveSha)
+                        if (storedIndex != null && storedIndex.Sha256 == haveSha)
                         {
-                            local.AddChunks(f.FullPath, old2);
+                            local.AddChunks(f.FullPath, storedIndex);
                             continue;
                         }
                         // Scanning is costly, so a file that is Ok but has no usable chunk list is

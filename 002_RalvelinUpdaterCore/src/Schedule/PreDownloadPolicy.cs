@@ -43,10 +43,10 @@ namespace Ralvelin.Updater.Core.Schedule
             // Example: seen 10:00 UTC with 90 min jitter gives 11:30; if kick-off is 11:00, the
             // hour-ahead 10:00 is not after seen, so 11:30 stands.
             DateTime normal = seen.ToUniversalTime().AddMinutes(s.PendingJitterMinutes);
-            DateTime composed = EventSchedule.NextStartUtc(seen.ToUniversalTime()).AddHours(-1);
+            DateTime hourBefore = EventSchedule.NextStartUtc(seen.ToUniversalTime()).AddHours(-1);
             // The hour-before moment is used only when it is earlier than the jitter time and
             // still after detection.
-            return normal > composed && composed > seen.ToUniversalTime() ? composed : normal;
+            return normal > hourBefore && hourBefore > seen.ToUniversalTime() ? hourBefore : normal;
         }
 
         /// <summary>Pull due now: enabled, not started yet, detected, the due moment reached.</summary>

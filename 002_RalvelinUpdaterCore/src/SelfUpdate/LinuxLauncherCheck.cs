@@ -112,12 +112,12 @@ namespace Ralvelin.Updater.Core.SelfUpdate
             }
             if (sig != null && _keys.Count > 0)
             {
-                SignatureCheck sigok;
+                SignatureCheck check;
                 // A malformed signature surfaces as one of these exceptions and is turned into an
                 // ordinary refusal rather than escaping.
-                try { sigok = ManifestSignature.Verify(bytes, sig, _keys); }
-                catch (Exception ex) when (ex is FormatException || ex is System.Security.Cryptography.CryptographicException || ex is InvalidDataException) { sigok = new SignatureCheck { Valid = false, Message = ex.Message }; }
-                if (!sigok.Valid) { return "its signature does not match the RalveLin team key (" + sigok.Message + ")"; }
+                try { check = ManifestSignature.Verify(bytes, sig, _keys); }
+                catch (Exception ex) when (ex is FormatException || ex is System.Security.Cryptography.CryptographicException || ex is InvalidDataException) { check = new SignatureCheck { Valid = false, Message = ex.Message }; }
+                if (!check.Valid) { return "its signature does not match the RalveLin team key (" + check.Message + ")"; }
             }
 
             UpdaterLatest l;

@@ -204,10 +204,10 @@ namespace Ralvelin.Updater.Core.SelfUpdate
                 if (_keys.Count == 0) { _log?.Write(LogLevel.Detail, "latest.json is signed, but this build has no release key to check it."); }
                 else
                 {
-                    SignatureCheck ok;
-                    try { ok = ManifestSignature.Verify(bytes, sig, _keys); }
-                    catch (Exception ex) when (ex is FormatException || ex is System.Security.Cryptography.CryptographicException || ex is InvalidDataException || ex is ManifestFormatException) { ok = new SignatureCheck { Valid = false, Message = ex.Message }; }
-                    if (!ok.Valid) { throw new SelfUpdateException("The updater release file (latest.json) has a signature that does not match the RalveLin team key (" + ok.Message + "). Ignored."); }
+                    SignatureCheck check;
+                    try { check = ManifestSignature.Verify(bytes, sig, _keys); }
+                    catch (Exception ex) when (ex is FormatException || ex is System.Security.Cryptography.CryptographicException || ex is InvalidDataException || ex is ManifestFormatException) { check = new SignatureCheck { Valid = false, Message = ex.Message }; }
+                    if (!check.Valid) { throw new SelfUpdateException("The updater release file (latest.json) has a signature that does not match the RalveLin team key (" + check.Message + "). Ignored."); }
                     releaseKeySigned = true;
                 }
             }

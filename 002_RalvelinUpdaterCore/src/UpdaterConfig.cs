@@ -33,7 +33,7 @@ namespace Ralvelin.Updater.Core
         public string CurrentExe { get; set; }
     }
 
-    /// <summary>Result of <see cref="UpdateEngine.Check"/>.</summary>
+    /// <summary>Result of <see cref="UpdaterService.CheckAsync"/>.</summary>
     public sealed class CheckResult
     {
         /// <summary>
