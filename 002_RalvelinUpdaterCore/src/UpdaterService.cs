@@ -46,7 +46,7 @@ namespace Ralvelin.Updater.Core
             Fetcher = new HttpFetcher(http ?? HttpFetcher.CreateClient(config.AppVersion), Fs, Log, retry);
             // The pacer waits through the fetcher's retry policy, so pauses between requests
             // follow the same cancellation and delay rules as retries.
-            Fetcher.Pacer = new RequestPacer(150) { Delay = (t, c) => Fetcher.Retry.Delay(t, c) };
+            Fetcher.Pacer = new RequestPacer(RequestPacer.DefaultRequestsPerSecond) { Delay = (t, c) => Fetcher.Retry.Delay(t, c) };
             Source = new HttpReleaseSource(Endpoints, Fetcher);
             Store = new ObjectStore(Paths, Fs, Fetcher, Log);
             Hashes = new HashCache(Paths.HashCacheFile, Fs);
@@ -514,7 +514,7 @@ namespace Ralvelin.Updater.Core
             m = m ?? InstalledManifest;
             if (m == null) return new List<string>();
             // Modules with the admin-client role are left out of the list shown for selection.
-            return m.Modules.Where(x => !string.Equals(x.Role, "admin-client", StringComparison.Ordinal)).Select(x => x.DisplayName()).ToList();
+            return m.Modules.Where(x => !string.Equals(x.Role, ModuleRoles.AdminClient, StringComparison.Ordinal)).Select(x => x.DisplayName()).ToList();
         }
     }
 }

@@ -73,9 +73,9 @@ namespace Ralvelin.Updater.Core.Game
             // Admin-client packs and packs with no Id are left out. The sort is stable, so with
             // manifest order A, core, B the result is core, A, B.
             foreach (var x in from x in m.Modules
-                              where !string.Equals(x.Role, "admin-client", StringComparison.Ordinal)
+                              where !string.Equals(x.Role, ModuleRoles.AdminClient, StringComparison.Ordinal)
                                     && !string.IsNullOrEmpty(x.Id)
-                              orderby string.Equals(x.Role, "core", StringComparison.Ordinal) ? 0 : 1
+                              orderby string.Equals(x.Role, ModuleRoles.Core, StringComparison.Ordinal) ? 0 : 1
                               select x)
                 list.Add(new LauncherModule(x.Id, x.Version, x.DisplayName()));
 

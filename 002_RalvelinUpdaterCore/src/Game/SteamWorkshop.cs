@@ -68,7 +68,7 @@ namespace Ralvelin.Updater.Core.Game
                 // A root too close to the drive top has no grandparent, so no Workshop folder is
                 // searched.
                 if (steamapps == null) return list;
-                var content = Path.Combine(steamapps, "workshop", "content", "261550");
+                var content = Path.Combine(steamapps, "workshop", "content", BannerlordConstants.SteamAppId);
                 if (fs.DirectoryExists(content)) list.Add(content);
             }
             catch (ArgumentException) { }

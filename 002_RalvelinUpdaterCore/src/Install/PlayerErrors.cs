@@ -106,7 +106,7 @@ namespace Ralvelin.Updater.Core.Install
                 case ProblemKind.DiskFull: return "Your disk became full during the update." + tail + " Free some space, then try again.";
                 case ProblemKind.AccessDenied: return OsPath.IsWindows
                     ? "Windows refused the updater access to a file in your game folder." + tail + " Check that the folder is not read-only and that Windows Security \"Controlled folder access\" allows LotRMPUpdater, then try again."
-                    : "Linux refused the updater access to a file in your game folder." + tail + " Check that the game folder belongs to your user and is not read-only (a read-only SD card, files created with sudo, or Steam installed as a Flatpak without access to that drive). Never run the updater with sudo. Then try again.";
+                    : "Linux refused the updater access to a file in your game folder." + tail + " " + LinuxWriteAdvice + " Then try again.";
                 case ProblemKind.Network:
                     // 429 from the server means too many downloads from the player's address: a
                     // generic "cannot reach" would send the player to re-check their own connection for a
@@ -149,8 +149,8 @@ namespace Ralvelin.Updater.Core.Install
             // case-insensitively so each program is named once.
             string? who = ex?.Lockers != null && ex.Lockers.Count > 0 ? string.Join(", ", ex.Lockers.Select(l => l.Name).Distinct(System.StringComparer.OrdinalIgnoreCase)) : null;
             if (who == null)
-                return "Windows did not let the updater replace " + name + ": another program is using it (often the game, its launcher, an antivirus scan or a File Explorer preview). Close it, wait a minute, then try again." + (rolledBack ? " Nothing was changed: your previous files are still in place." : "");
-            return "Windows did not let the updater replace " + name + ": " + who + " is using it. Close " + who + ", then try again." + (rolledBack ? " Nothing was changed: your previous files are still in place." : "");
+                return "Windows did not let the updater replace " + name + ": another program is using it (often the game, its launcher, an antivirus scan or a File Explorer preview). Close it, wait a minute, then try again." + (rolledBack ? " " + NothingChanged : "");
+            return "Windows did not let the updater replace " + name + ": " + who + " is using it. Close " + who + ", then try again." + (rolledBack ? " " + NothingChanged : "");
         }
 
         /// <summary>Maps any failure onto a kind; stable across cultures (no message matching).</summary>

@@ -17,7 +17,7 @@ namespace Ralvelin.Updater.Core.Model
         /// Ordinal and case-sensitive, so a role of "Core" is not the core.
         /// </summary>
         public static bool IsCore(this ManifestModule m) =>
-            string.Equals(m.Role, "core", StringComparison.Ordinal);
+            string.Equals(m.Role, ModuleRoles.Core, StringComparison.Ordinal);
 
         /// <summary>Notes are keyed by language; the requested one (English by default),
         /// then the first entry whatever it is — a note in another

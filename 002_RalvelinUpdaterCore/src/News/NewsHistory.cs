@@ -88,7 +88,7 @@ namespace Ralvelin.Updater.Core.News
 					arr.Add(new JsonObject { ["releaseId"] = e.ReleaseId, ["publishedAt"] = e.PublishedAt,
 						["title"] = e.Title, ["notes"] = e.Notes });
 				}
-				var root = new JsonObject { ["schema"] = (long)1, ["releases"] = arr };
+				var root = new JsonObject { ["schema"] = 1, ["releases"] = arr };
 				Directory.CreateDirectory(Path.GetDirectoryName(_file));
 				string tmp = _file + ".tmp";
 				File.WriteAllText(tmp, Json.Json.Write(root, true, false), new UTF8Encoding(false));

@@ -58,8 +58,8 @@ namespace Ralvelin.Updater.Core.News
 		{
 			// Role names compare ordinally, so "Event" does not match "event".
 			ManifestModule mod =
-				m.Modules.FirstOrDefault(x => string.Equals(x.Role, "event", StringComparison.Ordinal))
-				?? m.Modules.FirstOrDefault(x => !string.Equals(x.Role, "admin-client", StringComparison.Ordinal))
+				m.Modules.FirstOrDefault(x => string.Equals(x.Role, ModuleRoles.Event, StringComparison.Ordinal))
+				?? m.Modules.FirstOrDefault(x => !string.Equals(x.Role, ModuleRoles.AdminClient, StringComparison.Ordinal))
 				?? m.Modules.FirstOrDefault();
 			if (mod == null) return m.ReleaseId ?? "this release";
 			string name = Clean(mod.DisplayName(), 60);

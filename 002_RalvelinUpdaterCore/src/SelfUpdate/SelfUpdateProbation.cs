@@ -43,7 +43,7 @@ namespace Ralvelin.Updater.Core.SelfUpdate
         {
             Directory.CreateDirectory(p.AppDir);
             // Written in place, not through a temporary file; a torn write reads back as no note.
-            File.WriteAllText(FileOf(p), Json.Json.Write(new JsonObject { ["version"] = Version, ["previousVersion"] = PreviousVersion, ["starts"] = (long)Starts, ["swappedAtUtc"] = SwappedAtUtc }, pretty: true), new System.Text.UTF8Encoding(false));
+            File.WriteAllText(FileOf(p), Json.Json.Write(new JsonObject { ["version"] = Version, ["previousVersion"] = PreviousVersion, ["starts"] = Starts, ["swappedAtUtc"] = SwappedAtUtc }, pretty: true), new System.Text.UTF8Encoding(false));
         }
 
         public static void Clear(UpdaterPaths p)

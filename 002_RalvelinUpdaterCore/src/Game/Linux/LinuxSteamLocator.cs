@@ -469,7 +469,7 @@ namespace Ralvelin.Updater.Core.Game.Linux
             candidates.AddRange(roots.Select(r => Child(r, "steamapps", directory: true)).Where(x => x != null)!);
             foreach (var candidate in candidates)
             {
-                var prefix = Child(Child(Child(candidate, "compatdata", directory: true), "261550", directory: true), "pfx", directory: true);
+                var prefix = Child(Child(Child(candidate, "compatdata", directory: true), BannerlordConstants.SteamAppId, directory: true), "pfx", directory: true);
                 if (prefix == null)
                     continue;
                 t.ProtonPrefix = prefix;
