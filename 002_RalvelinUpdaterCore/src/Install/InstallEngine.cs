@@ -584,8 +584,8 @@ namespace Ralvelin.Updater.Core.Install
                 {
                     if (a.Source == FileAction.CopyLocal)
                         throw new LocalSourceException(a.LocalSource, "content differs from the release (changed since the check)");
-                    if (a.Source == FileAction.Rebuild && a.Chunks.Any(x => x.Item2 != null))
-                        throw new LocalSourceException(a.Chunks.First(x => x.Item2 != null).Item2.FullPath, "rebuilt file differs from the release");
+                    if (a.Source == FileAction.Rebuild && a.Chunks.Any(x => x.Local != null))
+                        throw new LocalSourceException(a.Chunks.First(x => x.Local != null).Local.FullPath, "rebuilt file differs from the release");
                     // Only staging has been written at this point, so no live file has changed.
                     throw new CorruptObjectException($"The prepared file {entry.Path} does not match the release (SHA-256). Nothing was changed.");
                 }
@@ -624,12 +624,12 @@ namespace Ralvelin.Updater.Core.Install
                     {
                         // Any local source of reused parts that changed since the check
                         // switches this file to a download.
-                        var changedSources = a.Chunks.Where(x => x.Item2 != null)
-                            .Select(x => x.Item2.FullPath)
+                        var changedSources = a.Chunks.Where(x => x.Local != null)
+                            .Select(x => x.Local.FullPath)
                             .Distinct(OsPath.Comparer)
                             .Where(p => ChunkSourceProblem(plan, p,
-                                a.Chunks.Where(x => x.Item2 != null && string.Equals(x.Item2.FullPath, p, OsPath.Comparison))
-                                        .Max(x => x.Item2.Offset + x.Item2.Size)) != null)
+                                a.Chunks.Where(x => x.Local != null && string.Equals(x.Local.FullPath, p, OsPath.Comparison))
+                                        .Max(x => x.Local.Offset + x.Local.Size)) != null)
                             .ToList();
                         if (changedSources.Count > 0)
                             violation = "reused parts come from a file that changed: " + string.Join(", ", changedSources);

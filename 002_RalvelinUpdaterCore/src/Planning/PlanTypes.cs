@@ -19,7 +19,7 @@ namespace Ralvelin.Updater.Core.Planning
         public string LocalSource { get; set; }
         /// <summary>Set when the file comes from a workshop folder rather than the cache/rebuild.</summary>
         public bool FromWorkshop { get; set; }
-        public List<(RalveLin.Releases.Chunking.ChunkRef, LocalChunk)> Chunks { get; set; }
+        public List<(RalveLin.Releases.Chunking.ChunkRef Chunk, LocalChunk Local)> Chunks { get; set; }
 
         public override string ToString() => Kind + " " + RelPath;
     }

@@ -28,7 +28,7 @@ namespace RalveLin.Releases.Install
         /// <summary>CopyLocal: full path of a local file with the target's sha256.</summary>
         public string LocalSource { get; set; }
         /// <summary>Rebuild: the file's chunks in order, each with a local source or null when it is downloaded.</summary>
-        public List<(ChunkRef, LocalChunk)> Chunks { get; set; }
+        public List<(ChunkRef Chunk, LocalChunk Local)> Chunks { get; set; }
     }
 
     public sealed class PlannedDownload

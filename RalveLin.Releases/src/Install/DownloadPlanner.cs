@@ -102,7 +102,7 @@ namespace RalveLin.Releases.Install
                         throw new System.IO.InvalidDataException($"chunk index {want.ChunkIndex} does not describe {want.Path}");
 
                     p.Action = FileAction.Rebuild;
-                    p.Chunks = new List<(Chunking.ChunkRef, LocalChunk)>();
+                    p.Chunks = new List<(Chunking.ChunkRef Chunk, LocalChunk Local)>();
                     // Chunks stay in index order, including repeats, since that order rebuilds the
                     // file; only the downloads are deduplicated.
                     foreach (var c in index.Chunks)
