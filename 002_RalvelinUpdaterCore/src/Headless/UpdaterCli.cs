@@ -29,7 +29,7 @@ namespace Ralvelin.Updater.Core.Headless {
             bool ok = true;
             KV("appVersion", svc.Config.AppVersion); KV("pendingSelfUpdate", svc.SelfUpdate.Pending?.Version ?? "none");
             // A self-update failure marks the run FAIL but the check and install still run.
-            if (o.SelfUpdate) { try { var off = await svc.SelfUpdate.CheckAsync(svc.State.Channel, svc.State.SkippedUpdaterVersion, ct).ConfigureAwait(false); if (off == null) KV("selfUpdate", "none"); else { var pend = await svc.SelfUpdate.DownloadAsync(off, null, ct).ConfigureAwait(false); KV("selfUpdate", "staged " + pend.Version); KV("selfUpdateSha256", pend.Sha256); KV("selfUpdateReleaseKeySigned", off.ReleaseKeySigned); } } catch (Exception ex) when (ex is SelfUpdateException || ex is Ralvelin.Updater.Core.Net.HttpFetchException || ex is IOException || ex is System.Net.Http.HttpRequestException) { ok = false; KV("selfUpdate", "error " + ex.Message); } }
+            if (o.SelfUpdate) { try { var off = await svc.SelfUpdate.CheckAsync(svc.State.Channel, svc.State.SkippedUpdaterVersion, ct).ConfigureAwait(false); if (off == null) KV("selfUpdate", "none"); else { var pend = await svc.SelfUpdate.DownloadAsync(off, null, ct).ConfigureAwait(false); KV("selfUpdate", "staged " + pend.Version); KV("selfUpdateSha256", pend.Sha256); KV("selfUpdateReleaseKeySigned", off.ReleaseKeySigned); } } catch (Exception ex) when (ex is SelfUpdateException || ex is HttpFetchException || ex is IOException || ex is System.Net.Http.HttpRequestException) { ok = false; KV("selfUpdate", "error " + ex.Message); } }
             // Without a located game nothing else can run, so the result is FAIL right away.
             svc.LocateGame(); KV("game", svc.Game?.Root ?? "not found"); if (svc.Game == null) { KV("result", "FAIL"); return 1; }
             var r = await svc.CheckAsync(ct: ct).ConfigureAwait(false);
@@ -45,13 +45,13 @@ namespace Ralvelin.Updater.Core.Headless {
                 foreach (var iss in r.Plan.Issues) KV("issue", iss.Severity + " " + iss.Text);
                 // A blocked plan is never installed and counts as a failure; with no changes the
                 // install is reported as nothing to do.
-                if (!o.CheckOnly && r.Plan.HasChanges) { if (r.Plan.IsBlocked) { KV("install", "blocked"); ok = false; } else try { await svc.InstallAsync(r.Plan, ct: ct).ConfigureAwait(false); KV("install", "ok"); } catch (Exception ex) when (ex is InstallException || ex is IOException || ex is UnauthorizedAccessException || ex is Ralvelin.Updater.Core.Net.HttpFetchException) { KV("install", "error " + ex.Message); ok = false; } } else KV("install", r.Plan.HasChanges ? "skipped (check only)" : "nothing to do");
+                if (!o.CheckOnly && r.Plan.HasChanges) { if (r.Plan.IsBlocked) { KV("install", "blocked"); ok = false; } else try { await svc.InstallAsync(r.Plan, ct: ct).ConfigureAwait(false); KV("install", "ok"); } catch (Exception ex) when (ex is InstallException || ex is IOException || ex is UnauthorizedAccessException || ex is HttpFetchException) { KV("install", "error " + ex.Message); ok = false; } } else KV("install", r.Plan.HasChanges ? "skipped (check only)" : "nothing to do");
                 KV("installed", svc.State.InstalledReleaseId ?? "none");
                 // Verify runs whenever not check-only, even after a failed install, so the report
                 // shows the resulting state.
                 if (!o.CheckOnly) { var v = await svc.VerifyAsync(ct: ct).ConfigureAwait(false); KV("verifyHealthy", v.Healthy); KV("verifyChecked", v.Checked); KV("verifyExtra", v.Extra.Count); if (!v.Healthy) ok = false; }
             }
-            if (o.SendSupport) { try { var log = svc.BuildSupportLog(); var code = await svc.SendSupportAsync(log, ct).ConfigureAwait(false); KV("supportCode", code.Code); KV("supportExpiresAt", code.ExpiresAt); KV("supportLogBytes", Encoding.UTF8.GetByteCount(log)); } catch (Exception ex) when (ex is Ralvelin.Updater.Core.Net.HttpFetchException || ex is System.Net.Http.HttpRequestException || ex is System.FormatException) { KV("supportCode", "error " + ex.Message); ok = false; } }
+            if (o.SendSupport) { try { var log = svc.BuildSupportLog(); var code = await svc.SendSupportAsync(log, ct).ConfigureAwait(false); KV("supportCode", code.Code); KV("supportExpiresAt", code.ExpiresAt); KV("supportLogBytes", Encoding.UTF8.GetByteCount(log)); } catch (Exception ex) when (ex is HttpFetchException || ex is System.Net.Http.HttpRequestException || ex is FormatException) { KV("supportCode", "error " + ex.Message); ok = false; } }
             KV("result", ok ? "PASS" : "FAIL"); return ok ? 0 : 1;
             void KV(string k, object? v) => report.WriteLine(k + "=" + Convert.ToString(v, CultureInfo.InvariantCulture));
         }

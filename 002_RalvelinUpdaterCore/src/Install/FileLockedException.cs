@@ -8,8 +8,8 @@ namespace Ralvelin.Updater.Core.Install {
     /// LockedText can name the locker; Lockers may be null or empty.
     /// </summary>
     public sealed class FileLockedException : System.IO.IOException {
-        public FileLockedException(string message, string path, System.Collections.Generic.IReadOnlyList<Ralvelin.Updater.Core.Game.RunningProcessInfo> lockers, Exception inner) : base(message, inner) { Path = path; Lockers = lockers; }
+        public FileLockedException(string message, string path, IReadOnlyList<RunningProcessInfo> lockers, Exception inner) : base(message, inner) { Path = path; Lockers = lockers; }
         public string Path { get; }
-        public System.Collections.Generic.IReadOnlyList<Ralvelin.Updater.Core.Game.RunningProcessInfo> Lockers { get; }
+        public IReadOnlyList<RunningProcessInfo> Lockers { get; }
     }
 }

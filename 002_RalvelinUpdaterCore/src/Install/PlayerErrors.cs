@@ -144,10 +144,10 @@ namespace Ralvelin.Updater.Core.Install
         {
             // Only the file name is shown, never the full path; without a path the text falls back
             // to "a mod file".
-            string name = ex?.Path != null ? System.IO.Path.GetFileName(ex.Path) : "a mod file";
+            string name = ex?.Path != null ? Path.GetFileName(ex.Path) : "a mod file";
             // Duplicate process names (for example several instances) are collapsed
             // case-insensitively so each program is named once.
-            string? who = ex?.Lockers != null && ex.Lockers.Count > 0 ? string.Join(", ", ex.Lockers.Select(l => l.Name).Distinct(System.StringComparer.OrdinalIgnoreCase)) : null;
+            string? who = ex?.Lockers != null && ex.Lockers.Count > 0 ? string.Join(", ", ex.Lockers.Select(l => l.Name).Distinct(StringComparer.OrdinalIgnoreCase)) : null;
             if (who == null)
                 return "Windows did not let the updater replace " + name + ": another program is using it (often the game, its launcher, an antivirus scan or a File Explorer preview). Close it, wait a minute, then try again." + (rolledBack ? " " + NothingChanged : "");
             return "Windows did not let the updater replace " + name + ": " + who + " is using it. Close " + who + ", then try again." + (rolledBack ? " " + NothingChanged : "");
@@ -173,7 +173,7 @@ namespace Ralvelin.Updater.Core.Install
                 // a network problem.
                 case HttpFetchException h: return h.Status == HttpStatusCode.NotFound ? ProblemKind.ServerMissingFile : ProblemKind.Network;
                 case System.Net.Http.HttpRequestException: return ProblemKind.Network;
-                case System.Net.WebException: return ProblemKind.Network;
+                case WebException: return ProblemKind.Network;
                 case UnauthorizedAccessException: return ProblemKind.AccessDenied;
                 // A vanished file or folder during install means a reused local source moved, not
                 // a server problem.
@@ -233,8 +233,8 @@ namespace Ralvelin.Updater.Core.Install
         }
 
         /// <summary>Preflight message for a game that is running. Says WHY rather than just "close it".</summary>
-        public static string GameRunningText(System.Collections.Generic.IEnumerable<string> processNames) => GameRunningText(processNames, OsPath.IsWindows);
-        internal static string GameRunningText(System.Collections.Generic.IEnumerable<string> processNames, bool windows)
+        public static string GameRunningText(IEnumerable<string> processNames) => GameRunningText(processNames, OsPath.IsWindows);
+        internal static string GameRunningText(IEnumerable<string> processNames, bool windows)
             => "Bannerlord or its launcher is running (" + string.Join(", ", processNames) + "). Close it before updating: " +
                (windows ? "Windows does not let anyone replace files the game is using." : "replacing files the game is using would break both the game and the update.");
 

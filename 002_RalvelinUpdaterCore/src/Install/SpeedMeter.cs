@@ -14,13 +14,13 @@ namespace Ralvelin.Updater.Core.Install {
         /// from dividing by a tiny span.
         /// </summary>
         public double BytesPerSecond { get { lock (_gate) { if (_q.Count < 2) return 0; var span = (double)(Stopwatch.GetTimestamp() - _q.Peek().at) / Stopwatch.Frequency; return span <= 0.05 ? 0 : Math.Max(0, _sum / span); } } }
-        readonly System.Collections.Generic.Queue<(long at, long bytes)> _q = new(); readonly object _gate = new(); long _sum;
+        readonly Queue<(long at, long bytes)> _q = new(); readonly object _gate = new(); long _sum;
     }
     public static class Units {
         /// <summary>
         /// Divides by 1024 up to TB; 1536 gives "1.5 KB", 150000 gives "146 KB" (no decimal from
         /// 100 up). Bytes use no unit decimals.
         /// </summary>
-        public static string Bytes(long b) { double v = b; string[] u = { "B", "KB", "MB", "GB", "TB" }; int i = 0; while (System.Math.Abs(v) >= 1024 && i < u.Length - 1) { v /= 1024; i++; } return (i == 0 ? v.ToString("0") : v.ToString(v >= 100 ? "0" : "0.0", System.Globalization.CultureInfo.InvariantCulture)) + " " + u[i]; }
+        public static string Bytes(long b) { double v = b; string[] u = { "B", "KB", "MB", "GB", "TB" }; int i = 0; while (Math.Abs(v) >= 1024 && i < u.Length - 1) { v /= 1024; i++; } return (i == 0 ? v.ToString("0") : v.ToString(v >= 100 ? "0" : "0.0", System.Globalization.CultureInfo.InvariantCulture)) + " " + u[i]; }
     }
 }

@@ -34,12 +34,12 @@ public sealed class HttpFetcher
     // One paced slot shared by everything that talks to the API: manifest checks, hashing,
     // downloads and launcher self-locate all pull from the same bucket. Deliberately NOT
     // per-request — a Task.Delay per file is how the throttle used to throw the number away.
-    System.Threading.Tasks.Task PaceAsync(System.Threading.CancellationToken ct)
-        => Pacer?.WaitTurnAsync(ct) ?? System.Threading.Tasks.Task.CompletedTask;
+    Task PaceAsync(CancellationToken ct)
+        => Pacer?.WaitTurnAsync(ct) ?? Task.CompletedTask;
 
     // Everything downloading pauses together: one Retry-After, and a per-file handler
     // would have every worker hammer the server again the moment its own wait ended.
-    async System.Threading.Tasks.Task SlowDownAsync(HttpResponseMessage resp, string what, int rateLimited, System.Threading.CancellationToken ct)
+    async Task SlowDownAsync(HttpResponseMessage resp, string what, int rateLimited, CancellationToken ct)
     {
         // rateLimited already counts this 429, so the message reports the earlier ones in a row.
         if (rateLimited > Retry.MaxRateLimited)
@@ -62,17 +62,17 @@ public sealed class HttpFetcher
     {
         // One updater machine can hold many connections (per-host pool is small by default).
         // ServicePointManager is the legacy .NET Framework API but still the effective knob here.
-        if (System.Net.ServicePointManager.DefaultConnectionLimit < 32)
-            System.Net.ServicePointManager.DefaultConnectionLimit = 32;
+        if (ServicePointManager.DefaultConnectionLimit < 32)
+            ServicePointManager.DefaultConnectionLimit = 32;
         var client = new HttpClient(new HttpClientHandler
         {
             // Objects are already zip-compressed; the handler also lets us
             // advertise gzip/deflate on small JSON requests.
-            AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
+            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
             UseCookies = false,
         });
         // No client-wide timeout: each request sets its own, and huge objects must not be cut off.
-        client.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
+        client.Timeout = Timeout.InfiniteTimeSpan;
         client.DefaultRequestHeaders.UserAgent.ParseAdd("LotRMPUpdater/" + appVersion);
         return client;
     }
@@ -80,7 +80,7 @@ public sealed class HttpFetcher
     // Resilient small-file GET: retries transient network/server failures with backoff
     // rather than surfacing a raw exception. 404 can be allowed (Optional catalog entries) and
     // returned as null. Responses are size-capped.
-    public async System.Threading.Tasks.Task<byte[]> GetBytesAsync(System.Uri uri, System.Threading.CancellationToken ct,
+    public async Task<byte[]> GetBytesAsync(Uri uri, CancellationToken ct,
         bool allowNotFound = false, long maxBytes = 64L << 20)
     {
         int rateLimited = 0;
@@ -89,7 +89,7 @@ public sealed class HttpFetcher
         // nothing is wrong at all.
         for (int attempt = 1; ; attempt++)
         {
-            System.TimeSpan? serverDelay = null;
+            TimeSpan? serverDelay = null;
             string why;
             try
             {
@@ -97,7 +97,7 @@ public sealed class HttpFetcher
                 using var cts = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct);
                 // The 60 s covers both the headers and the body read, because the same token goes
                 // to ReadLimitedAsync.
-                cts.CancelAfter(System.TimeSpan.FromSeconds(60));
+                cts.CancelAfter(TimeSpan.FromSeconds(60));
                 using var resp = await _http.GetAsync(uri, System.Net.Http.HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
                 if (resp.IsSuccessStatusCode)
                 {
@@ -107,8 +107,8 @@ public sealed class HttpFetcher
                     if (len.HasValue && len.Value > maxBytes) throw new HttpFetchException("Response too large from " + uri);
                     return await ReadLimitedAsync(resp.Content, maxBytes, uri, cts.Token).ConfigureAwait(false);
                 }
-                if (resp.StatusCode == System.Net.HttpStatusCode.NotFound && allowNotFound) return null;
-                if (resp.StatusCode == (System.Net.HttpStatusCode)429)
+                if (resp.StatusCode == HttpStatusCode.NotFound && allowNotFound) return null;
+                if (resp.StatusCode == (HttpStatusCode)429)
                 {
                     await SlowDownAsync(resp, uri.AbsolutePath, ++rateLimited, ct).ConfigureAwait(false);
                     // Taking back the attempt keeps 429s from using up MaxAttempts; only
@@ -140,7 +140,7 @@ public sealed class HttpFetcher
     }
 
     // Hard ceiling on response bytes: a misbehaving CDN can't balloon memory.
-    static async System.Threading.Tasks.Task<byte[]> ReadLimitedAsync(HttpContent content, long maxBytes, System.Uri uri, System.Threading.CancellationToken ct)
+    static async Task<byte[]> ReadLimitedAsync(HttpContent content, long maxBytes, Uri uri, CancellationToken ct)
     {
         using var s = await content.ReadAsStreamAsync().ConfigureAwait(false);
         using var ms = new System.IO.MemoryStream();
@@ -162,10 +162,10 @@ public sealed class HttpFetcher
     // handleNonSuccess returns true when it has dealt with the answer (the call then
     // returns null); otherwise any non-success surfaces as HttpFetchException carrying
     // the status.
-    public async System.Threading.Tasks.Task<string> PostJsonAsync(System.Uri uri, string json,
-        System.Threading.CancellationToken ct,
-        System.Func<HttpResponseMessage, string, System.Threading.Tasks.Task<bool>> handleNonSuccess = null,
-        System.TimeSpan? timeout = null)
+    public async Task<string> PostJsonAsync(Uri uri, string json,
+        CancellationToken ct,
+        Func<HttpResponseMessage, string, Task<bool>> handleNonSuccess = null,
+        TimeSpan? timeout = null)
     {
         using var cts = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct);
         if (timeout != null) cts.CancelAfter(timeout.Value);
@@ -187,8 +187,8 @@ public sealed class HttpFetcher
     // backoff. `progress` reports byte deltas as they land so a multi-MB object advances
     // the bar mid-download instead of only on completion; a negative delta takes back
     // bytes that were discarded.
-    public async System.Threading.Tasks.Task DownloadResumableAsync(System.Uri uri, string partPath, long expectedLength,
-        System.Action<long> progress, System.Threading.CancellationToken ct)
+    public async Task DownloadResumableAsync(Uri uri, string partPath, long expectedLength,
+        Action<long> progress, CancellationToken ct)
     {
         int failures = 0;       // across the whole download
         int rateLimited = 0;
@@ -202,7 +202,7 @@ public sealed class HttpFetcher
             // Also covers a part file already complete from an earlier run: nothing is requested.
             if (have == expectedLength) return;
 
-            System.TimeSpan? serverDelay = null;
+            TimeSpan? serverDelay = null;
             string why;
             try
             {
@@ -213,7 +213,7 @@ public sealed class HttpFetcher
                 // below instead.
                 using var resp = await _http.SendAsync(req, System.Net.Http.HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
 
-                if (resp.StatusCode == (System.Net.HttpStatusCode)429)
+                if (resp.StatusCode == (HttpStatusCode)429)
                 {
                     await SlowDownAsync(resp, System.IO.Path.GetFileName(partPath), ++rateLimited, ct).ConfigureAwait(false);
                     // A 429 neither counts as a failure nor takes a backoff; the pause in
@@ -222,10 +222,10 @@ public sealed class HttpFetcher
                 }
                 rateLimited = 0;
 
-                if (resp.StatusCode == System.Net.HttpStatusCode.OK || resp.StatusCode == System.Net.HttpStatusCode.PartialContent)
+                if (resp.StatusCode == HttpStatusCode.OK || resp.StatusCode == HttpStatusCode.PartialContent)
                 {
                     bool append = false;
-                    if (resp.StatusCode == System.Net.HttpStatusCode.PartialContent)
+                    if (resp.StatusCode == HttpStatusCode.PartialContent)
                     {
                         var cr = resp.Content.Headers.ContentRange;
                         // Appending only when the server starts at exactly our offset; any other
@@ -242,7 +242,7 @@ public sealed class HttpFetcher
                         while (true)
                         {
                             var readTask = body.ReadAsync(buf, 0, buf.Length, ct);
-                            var winner = await System.Threading.Tasks.Task.WhenAny(readTask, System.Threading.Tasks.Task.Delay(System.TimeSpan.FromSeconds(45), ct)).ConfigureAwait(false);
+                            var winner = await Task.WhenAny(readTask, Task.Delay(TimeSpan.FromSeconds(45), ct)).ConfigureAwait(false);
                             // The abandoned read is left pending; leaving the using block disposes
                             // the stream, which can surface as ObjectDisposedException, caught
                             // below.
@@ -260,7 +260,7 @@ public sealed class HttpFetcher
                     if (have == expectedLength) break;   // done; otherwise loop resumes from the short offset
                     why = $"connection closed at {have}/{expectedLength} bytes";
                 }
-                else if (resp.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable)
+                else if (resp.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                 {
                     // The part file is discarded and its bytes taken back from progress; the next
                     // loop starts from 0.
@@ -273,7 +273,7 @@ public sealed class HttpFetcher
             catch (HttpRequestException ex) { why = ex.InnerException?.Message ?? ex.Message; }
             catch (System.IO.IOException ex) when (!PlayerErrors.IsDiskFull(ex)) { why = ex.Message; }
             catch (TaskCanceledException) when (!ct.IsCancellationRequested) { why = "timeout"; }
-            catch (System.ObjectDisposedException ex) { why = ex.Message; }
+            catch (ObjectDisposedException ex) { why = ex.Message; }
 
             // failures is never reset by progress, so MaxAttempts bounds the whole download,
             // counting short reads too.
@@ -285,10 +285,10 @@ public sealed class HttpFetcher
         }
     }
 
-    static bool IsTransient(System.Net.HttpStatusCode s)
-        => s == (System.Net.HttpStatusCode)429 || s == System.Net.HttpStatusCode.ServiceUnavailable
-        || s == System.Net.HttpStatusCode.BadGateway || s == System.Net.HttpStatusCode.GatewayTimeout
-        || s == System.Net.HttpStatusCode.InternalServerError || s == System.Net.HttpStatusCode.RequestTimeout;
+    static bool IsTransient(HttpStatusCode s)
+        => s == (HttpStatusCode)429 || s == HttpStatusCode.ServiceUnavailable
+        || s == HttpStatusCode.BadGateway || s == HttpStatusCode.GatewayTimeout
+        || s == HttpStatusCode.InternalServerError || s == HttpStatusCode.RequestTimeout;
 
     // Locale-free double formatting for user-facing byte counts.
     internal static string Fmt(double v) => v.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);

@@ -1,5 +1,6 @@
 using Ralvelin.Updater.Core.IO;
 using Ralvelin.Updater.Core.Logging;
+using System;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -16,39 +17,39 @@ public sealed class RequestPacer
 {
     public const double DefaultRequestsPerSecond = 150.0;
 
-    readonly System.TimeSpan _interval;
-    System.TimeSpan _next;
-    System.TimeSpan _holdUntil;
+    readonly TimeSpan _interval;
+    TimeSpan _next;
+    TimeSpan _holdUntil;
     readonly object _lock = new object();
 
     // Injected so tests step time instead of sleeping; production measures elapsed time.
-    public System.Func<System.TimeSpan> Now { get; set; } = DefaultClock;
+    public Func<TimeSpan> Now { get; set; } = DefaultClock;
 
     // Injected, like HttpFetcher.Retry.Delay, so a test asserts the exact wait or blocks the
     // caller at a release instead of sleeping through it.
-    public System.Func<System.TimeSpan, System.Threading.CancellationToken, System.Threading.Tasks.Task> Delay { get; set; } =
-        System.Threading.Tasks.Task.Delay;
+    public Func<TimeSpan, CancellationToken, Task> Delay { get; set; } =
+        Task.Delay;
 
     public RequestPacer(double requestsPerSecond)
     {
-        if (!(requestsPerSecond > 0)) throw new System.ArgumentOutOfRangeException(nameof(requestsPerSecond));
+        if (!(requestsPerSecond > 0)) throw new ArgumentOutOfRangeException(nameof(requestsPerSecond));
         RequestsPerSecond = requestsPerSecond;
         // Rounded up so the rate is never exceeded: 150 per second gives 66,667 ticks, about 6.67
         // ms.
-        _interval = System.TimeSpan.FromTicks((long)System.Math.Ceiling(System.TimeSpan.TicksPerSecond / requestsPerSecond));
+        _interval = TimeSpan.FromTicks((long)Math.Ceiling(TimeSpan.TicksPerSecond / requestsPerSecond));
     }
 
     public double RequestsPerSecond { get; }
 
-    static System.TimeSpan DefaultClock() => Clock.Elapsed;
+    static TimeSpan DefaultClock() => Clock.Elapsed;
     static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
 
     // Waits for this caller's slot. Returns immediately when the quota is idle, so nothing from
     // the rest of the code is paid for until a queue of requests is actually building up — the
     // common "is there an update" check on a day with none stays exactly as fast as before.
-    public System.Threading.Tasks.Task WaitTurnAsync(System.Threading.CancellationToken ct)
+    public Task WaitTurnAsync(CancellationToken ct)
     {
-        System.TimeSpan wait;
+        TimeSpan wait;
         lock (_lock)
         {
             var now = Now();
@@ -64,13 +65,13 @@ public sealed class RequestPacer
         }
         // Delay runs outside the lock so one waiting caller never blocks others from taking their
         // slots.
-        return wait > System.TimeSpan.Zero ? Delay(wait, ct) : System.Threading.Tasks.Task.CompletedTask;
+        return wait > TimeSpan.Zero ? Delay(wait, ct) : Task.CompletedTask;
     }
 
     // A 429 pauses the whole queue, so the requests already waiting cannot hit the limit again
     // the instant it reopens. Returns true when this call is the one that starts or extends the
     // pause, so the caller logs it once rather than per worker.
-    public bool HoldOff(System.TimeSpan pause)
+    public bool HoldOff(TimeSpan pause)
     {
         lock (_lock)
         {

@@ -19,9 +19,9 @@ namespace Ralvelin.Updater.Core.Net;
 public sealed class RetryPolicy
 {
     public int MaxAttempts { get; set; } = 8;                                // for hash/small requests: fail is fine, the user can retry the run
-    public System.TimeSpan BaseDelay { get; set; } = System.TimeSpan.FromSeconds(1);
-    public System.TimeSpan MaxDelay { get; set; } = System.TimeSpan.FromSeconds(60);
-    public System.TimeSpan MaxRetryAfter { get; set; } = System.TimeSpan.FromMinutes(10);
+    public TimeSpan BaseDelay { get; set; } = TimeSpan.FromSeconds(1);
+    public TimeSpan MaxDelay { get; set; } = TimeSpan.FromSeconds(60);
+    public TimeSpan MaxRetryAfter { get; set; } = TimeSpan.FromMinutes(10);
 
     // 429 is not a fault and not retried with the connection-drop schedule above: the
     // server is asking us to go slower, and keeping at 1 s doubling to a 60 s cap would
@@ -39,28 +39,28 @@ public sealed class RetryPolicy
     public TimeSpan DefaultRateLimitWait { get; set; } = TimeSpan.FromSeconds(10);
 
     // Injected sleep so tests assert the exact backoff without waiting for it.
-    public Func<System.TimeSpan, System.Threading.CancellationToken, Task> Delay { get; set; } =
-        System.Threading.Tasks.Task.Delay;
+    public Func<TimeSpan, CancellationToken, Task> Delay { get; set; } =
+        Task.Delay;
 
     // Shared, and locked around every use in Backoff: System.Random is not
     // thread-safe and jitter is drawn from the downloader's worker threads.
-    private static readonly System.Random Rng = new System.Random();
+    private static readonly Random Rng = new Random();
 
     // attempt: 1 for the delay after the first failure. retryAfter: the
     // server's hint, when there is one. Backoff is capped, delayed ~50–100%.
-    public System.TimeSpan Backoff(int attempt, System.TimeSpan? retryAfter)
+    public TimeSpan Backoff(int attempt, TimeSpan? retryAfter)
     {
         // Honour Retry-After, but not past the cap: a confused/hostile server must not
         // be able to park a worker thread for hours. If it asks for more we wait the cap
         // and retry, which is what our own backoff would do anyway.
-        if (retryAfter != null) return retryAfter.Value > MaxRetryAfter ? MaxRetryAfter : System.TimeSpan.Zero < retryAfter ? retryAfter.Value : System.TimeSpan.Zero;
+        if (retryAfter != null) return retryAfter.Value > MaxRetryAfter ? MaxRetryAfter : TimeSpan.Zero < retryAfter ? retryAfter.Value : TimeSpan.Zero;
         // attempt 1 gives BaseDelay, attempt 4 gives 8 s; attempt 0 or below is treated like 1.
         double ms = BaseDelay.TotalMilliseconds * Math.Pow(2, Math.Max(0, attempt - 1));
         ms = Math.Min(ms, MaxDelay.TotalMilliseconds);
         double jitter;
         lock (Rng) jitter = Rng.NextDouble(); // 0.5..1.0 of the capped delay, not every worker at once
         // Example: a capped 60 s with jitter 0.2 gives 60 × 0.6 = 36 s.
-        return System.TimeSpan.FromMilliseconds(ms * (0.5 + jitter * 0.5));
+        return TimeSpan.FromMilliseconds(ms * (0.5 + jitter * 0.5));
     }
 
     // The wait after a 429, always at least MinRateLimitWait so a "Retry-After: 0"

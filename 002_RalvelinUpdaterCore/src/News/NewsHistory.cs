@@ -35,7 +35,7 @@ namespace Ralvelin.Updater.Core.News
 		/// <summary>news.json under the updater's own folder.</summary>
 		public static string DefaultFile(UpdaterPaths p)
 		{
-			return System.IO.Path.Combine(p.Home, "news.json");
+			return Path.Combine(p.Home, "news.json");
 		}
 
 		/// <summary>Known releases, newest release date first.</summary>

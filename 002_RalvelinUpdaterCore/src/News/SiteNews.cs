@@ -133,7 +133,7 @@ public static class SiteNews
             // through this class, a second representation of the same date would not
             // sort correctly against them.
             .Where(i => !ReferenceEquals(i, current) && i.Version != null && Body(i) != null && string.CompareOrdinal(i.Date ?? "", cur) < 0)
-            .OrderByDescending(i => i.Date ?? "", System.StringComparer.Ordinal)
+            .OrderByDescending(i => i.Date ?? "", StringComparer.Ordinal)
             .Take(max)
             .Select(i => new NewsEntry { ReleaseId = "site:" + i.Version, PublishedAt = i.Date, Title = Heading(i), Notes = Body(i) })
             .ToList();

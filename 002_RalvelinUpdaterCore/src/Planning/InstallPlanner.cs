@@ -35,7 +35,7 @@ namespace Ralvelin.Updater.Core.Planning
         }
 
         /// <summary>Comparer for relative paths; defaults to OsPath.Comparer.</summary>
-        internal StringComparer PathComparer { get; set; } = RalveLin.Releases.Model.OsPath.Comparer;
+        internal StringComparer PathComparer { get; set; } = OsPath.Comparer;
 
         /// <summary>The per-module integrity checks from the last PlanAsync call.</summary>
         public Dictionary<string, InstallCheck> LastChecks { get; private set; } = new Dictionary<string, InstallCheck>();
@@ -113,7 +113,7 @@ namespace Ralvelin.Updater.Core.Planning
                             file.State = InstalledFileState.HashDiffers;
                         }
                     }
-                    catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException)
+                    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                     {
                         file.State = InstalledFileState.Unreadable;
                         file.Error = ex.Message;
@@ -162,7 +162,7 @@ namespace Ralvelin.Updater.Core.Planning
                                 local.AddFile(f.Sha256, p);
                             }
                         }
-                        catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException) { }
+                        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { }
                     }
                 }
                 foreach (var f in check.Files.Where(x => x.Expected.Chunked && x.State != InstalledFileState.Missing
@@ -194,7 +194,7 @@ namespace Ralvelin.Updater.Core.Planning
                             local.AddChunksByScanning(f.FullPath);
                         }
                     }
-                    catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException)
+                    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                     {
                         _log?.Write(LogLevel.Warn, $"Could not read {f.FullPath}: {ex.Message}");
                     }
@@ -356,7 +356,7 @@ namespace Ralvelin.Updater.Core.Planning
         /// a chunked file is scanned for reusable chunks. Returns the Workshop
         /// content folders.</summary>
         private List<string> AddWorkshopSources(ReleaseManifest manifest, GameTarget game,
-            Dictionary<string, InstallCheck> checks, RalveLin.Releases.Install.LocalContent local,
+            Dictionary<string, InstallCheck> checks, LocalContent local,
             IProgress<string>? status, CancellationToken ct)
         {
             var roots = SteamWorkshop.ContentFolders(_fs, game);
@@ -465,7 +465,7 @@ namespace Ralvelin.Updater.Core.Planning
                                 matched++;
                             }
                         }
-                        catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException)
+                        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                         {
                             _log?.Write(LogLevel.Warn, $"Steam Workshop copy: skipped {p} ({ex.Message})");
                         }
@@ -484,7 +484,7 @@ namespace Ralvelin.Updater.Core.Planning
             // Each source path is stamped once, on first use.
             if (string.IsNullOrEmpty(path) || plan.SourceStamps.ContainsKey(path)) return;
             try { plan.SourceStamps[path] = new SourceStamp(_fs.GetFileLength(path), _fs.GetLastWriteTimeUtc(path)); }
-            catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException) { }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { }
         }
 
         /// <summary>Reads a stored chunk list; an unreadable one is deleted from
@@ -492,8 +492,8 @@ namespace Ralvelin.Updater.Core.Planning
         private ChunkIndex? TryParseIndex(string obj, CancellationToken ct)
         {
             try { return ChunkIndex.Parse(_store.ReadDecoded(obj, ct)); }
-            catch (Exception ex) when (ex is FormatException || ex is System.IO.InvalidDataException
-                                       || ex is CorruptObjectException || ex is System.IO.IOException)
+            catch (Exception ex) when (ex is FormatException || ex is InvalidDataException
+                                       || ex is CorruptObjectException || ex is IOException)
             {
                 // Only the first 12 characters of the object name are logged; the name must be at
                 // least 12 characters long or Substring throws.
@@ -508,7 +508,7 @@ namespace Ralvelin.Updater.Core.Planning
         private static bool IsUnder(string? path, List<string> folders)
         {
             // Strictly under: a path equal to a Workshop root itself does not count.
-            return path is not null && folders.Any(d => RalveLin.Releases.Model.OsPath.IsStrictlyUnder(path, d));
+            return path is not null && folders.Any(d => OsPath.IsStrictlyUnder(path, d));
         }
     }
 }

@@ -71,8 +71,8 @@ namespace Ralvelin.Updater.Core.Security
     /// <summary>Test-only: no trusted keys and accepts everything — for injected unit tests.</summary>
     public sealed class DevAcceptAllVerifier : IManifestVerifier
     {
-        public System.Collections.Generic.IReadOnlyList<string> TrustedFingerprints
-            => new System.Collections.Generic.List<string>();
+        public IReadOnlyList<string> TrustedFingerprints
+            => new List<string>();
 
         public VerificationResult Verify(byte[] manifestBytes, byte[] signature)
             => new VerificationResult(true, "TEST: signature not checked.", null);
