@@ -220,7 +220,7 @@ namespace RalveLin.Releases.Chunking
                     {
                         // Moves the unconsumed bytes to the front before reading more; the segment
                         // handed to onChunk is overwritten later, so callers must copy it.
-                        System.Buffer.BlockCopy(buffer, start, buffer, 0, end - start);
+                        Buffer.BlockCopy(buffer, start, buffer, 0, end - start);
                         end -= start; start = 0;
                     }
                     while (end < buffer.Length)

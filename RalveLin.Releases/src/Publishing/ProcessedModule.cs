@@ -28,7 +28,7 @@ namespace RalveLin.Releases.Publishing
         public ProcessedModule()
         {
             // Keyed by hex hash with ordinal comparison, so one object is written once per module.
-            Objects = new Dictionary<string, ObjectRef>(System.StringComparer.Ordinal);
+            Objects = new Dictionary<string, ObjectRef>(StringComparer.Ordinal);
             Warnings = new List<string>();
         }
     }

@@ -97,15 +97,15 @@ namespace RalveLin.Releases.Publishing
             Directory.CreateDirectory(req.ReleasesRoot);
             // The staging folder sits under the releases root so the final Directory.Move is a
             // rename on the same volume rather than a copy.
-            string staging = System.IO.Path.Combine(req.ReleasesRoot,
-                ".staging-" + System.Guid.NewGuid().ToString("N").Substring(0, 12));
+            string staging = Path.Combine(req.ReleasesRoot,
+                ".staging-" + Guid.NewGuid().ToString("N").Substring(0, 12));
             Directory.CreateDirectory(staging);
             try
             {
                 PlanResult plan = Build(req, ProcessMode.Publish, staging, out ObjectStore store);
                 ReleaseManifest m = plan.Manifest;
                 byte[] manifestBytes = ManifestCodec.ToCanonicalBytes(m);
-                File.WriteAllBytes(System.IO.Path.Combine(staging, ReleaseFolder.ManifestFile), manifestBytes);
+                File.WriteAllBytes(Path.Combine(staging, ReleaseFolder.ManifestFile), manifestBytes);
                 // A pending release carries no signature; it is signed later
                 // on a machine that holds the key. An unsigned folder on the
                 // share cannot be trusted, which is the point for a draft.
@@ -118,10 +118,10 @@ namespace RalveLin.Releases.Publishing
                     var self = ManifestSignature.Verify(manifestBytes, sig,
                         req.Signers.Select(s => new TrustedKey(s.Spki)));
                     if (!self.Valid) throw new InvalidOperationException("self-check of the new signature failed: " + self.Message);
-                    File.WriteAllBytes(System.IO.Path.Combine(staging, ReleaseFolder.SignatureFile), sig);
+                    File.WriteAllBytes(Path.Combine(staging, ReleaseFolder.SignatureFile), sig);
                 }
                 string releasesRoot = req.ReleasesRoot;
-                string finalDir = System.IO.Path.Combine(releasesRoot, m.ReleaseId);
+                string finalDir = Path.Combine(releasesRoot, m.ReleaseId);
                 // Release ids are content- and time-derived; an existing folder means the same
                 // modules were published in the same second, and it is never overwritten.
                 if (Directory.Exists(finalDir))
@@ -149,7 +149,7 @@ namespace RalveLin.Releases.Publishing
                     {
                         // A release that fails its own check gets a name that
                         // says so, and the channel does not move.
-                        string failedDir = System.IO.Path.Combine(releasesRoot, ".failed-" + m.ReleaseId);
+                        string failedDir = Path.Combine(releasesRoot, ".failed-" + m.ReleaseId);
                         // Renaming to ".failed-" keeps the folder for inspection while removing it
                         // from the release-id name that SetChannel looks for.
                         Directory.Move(finalDir, failedDir);
@@ -208,12 +208,12 @@ namespace RalveLin.Releases.Publishing
             var plan = new PlanResult();
             ReleaseFolder current = null;
             Dictionary<string, ObjectRef> oldObjects = null;
-            string oldId = ChannelIndex.Load(System.IO.Path.Combine(req.ReleasesRoot, ReleaseFolder.ChannelsFile)).Get(req.Channel);
+            string oldId = ChannelIndex.Load(Path.Combine(req.ReleasesRoot, ReleaseFolder.ChannelsFile)).Get(req.Channel);
             // The current release's signature is checked against the known
             // keys; a failed check is reported as a warning.
             if (oldId != null)
             {
-                current = ReleaseFolder.Open(System.IO.Path.Combine(req.ReleasesRoot, oldId));
+                current = ReleaseFolder.Open(Path.Combine(req.ReleasesRoot, oldId));
                 // Both the configured trusted keys and the current signers count, so re-signing
                 // with the same key validates the previous release.
                 List<TrustedKey> trusted = req.TrustedKeys.Concat((req.Signers ?? Enumerable.Empty<ReleaseSigner>()).Select(s => new TrustedKey(s.Spki))).ToList();
@@ -303,9 +303,9 @@ namespace RalveLin.Releases.Publishing
             // channels.json.
             if (!ManifestValidator.ChannelPattern.IsMatch(channel) || !ManifestValidator.ReleaseIdPattern.IsMatch(releaseId))
                 throw new ArgumentException("bad channel or release id");
-            if (!File.Exists(System.IO.Path.Combine(releasesRoot, releaseId, ReleaseFolder.ManifestFile)))
+            if (!File.Exists(Path.Combine(releasesRoot, releaseId, ReleaseFolder.ManifestFile)))
                 throw new FileNotFoundException("release " + releaseId + " does not exist in " + releasesRoot);
-            string path = System.IO.Path.Combine(releasesRoot, ReleaseFolder.ChannelsFile);
+            string path = Path.Combine(releasesRoot, ReleaseFolder.ChannelsFile);
             // Load-modify-write: two publishers setting channels at once can lose one update,
             // since only the file replace itself is atomic.
             ChannelIndex idx = ChannelIndex.Load(path);
@@ -324,11 +324,11 @@ namespace RalveLin.Releases.Publishing
     {
         public static void Write(string path, byte[] bytes)
         {
-            string dir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path));
+            string dir = Path.GetDirectoryName(Path.GetFullPath(path));
             Directory.CreateDirectory(dir);
             // The temp file is in the same directory so File.Replace and File.Move stay on one
             // volume; the random suffix keeps concurrent writers apart.
-            string temp = System.IO.Path.Combine(dir, "." + System.IO.Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N").Substring(0, 8) + ".tmp");
+            string temp = Path.Combine(dir, "." + Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N").Substring(0, 8) + ".tmp");
             using (var fs = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 fs.Write(bytes, 0, bytes.Length);
