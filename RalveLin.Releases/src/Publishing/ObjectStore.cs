@@ -96,24 +96,24 @@ namespace RalveLin.Releases.Publishing
 
         private StoredObject PlaceCore(string sha, Func<EncodedObject> encode)
         {
-            StoredObject existing;
-            if (this.existing.TryGetValue(sha, out existing))
+            StoredObject present;
+            if (existing.TryGetValue(sha, out present))
             {
                 if (StagingDir != null)
                 {
                     // Object files are immutable and keyed by digest, so a hard link is exact.
                     // Copy instead when linking is unavailable.
-                    string target = TargetPath(existing.Name);
+                    string target = TargetPath(present.Name);
                     // The target may already exist from an earlier placement into this staging
                     // folder; it is then neither linked nor counted.
                     if (!File.Exists(target))
                     {
-                        if (HardLink.TryCreate(target, existing.ExistingPath)) Interlocked.Increment(ref linkedObjects);
-                        else { File.Copy(existing.ExistingPath, target); Interlocked.Increment(ref copiedObjects); }
-                        Interlocked.Add(ref linkedBytes, existing.ObjectSize);
+                        if (HardLink.TryCreate(target, present.ExistingPath)) Interlocked.Increment(ref linkedObjects);
+                        else { File.Copy(present.ExistingPath, target); Interlocked.Increment(ref copiedObjects); }
+                        Interlocked.Add(ref linkedBytes, present.ObjectSize);
                     }
                 }
-                return existing;
+                return present;
             }
             var encoded = encode();
             var stored = new StoredObject { Sha256 = sha, Ext = encoded.Extension, ObjectSize = encoded.Bytes.Length };
