@@ -1075,10 +1075,10 @@ namespace Ralvelin.Updater.Core.Install
                 report.Checked += ic.Files.Count;
                 foreach (var f in ic.Files)
                 {
-                    var onlyPath = m.Module.Folder + "/" + f.Path;
+                    var modulePath = m.Module.Folder + "/" + f.Path;
                     if (f.State == InstalledFileState.Ok) report.Ok++;
-                    else if (f.State == InstalledFileState.Missing) report.Missing.Add(onlyPath);
-                    else report.Modified.Add(onlyPath);
+                    else if (f.State == InstalledFileState.Missing) report.Missing.Add(modulePath);
+                    else report.Modified.Add(modulePath);
                 }
                 report.Extra.AddRange(m.Extra.Select(x => m.Module.Folder + "/" + x));
 
